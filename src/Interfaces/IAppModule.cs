@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using MelnoLia.AMS.Models;
-using MelnoLia.Core.Models;
 using System.Text.Json;
 
 namespace MelnoLia.AMS.Interfaces

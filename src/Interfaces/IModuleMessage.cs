@@ -2,6 +2,7 @@ namespace MelnoLia.AMS.Interfaces;
 
 /// <summary>
 /// Represents a message that can be sent between modules.
+/// Typed variant carrying a payload; code that only routes messages can use the non-generic base.
 /// </summary>
 /// <typeparam name="T">The type of the message payload.</typeparam>
 public interface IModuleMessage<out T> : IModuleMessage
@@ -19,6 +20,7 @@ public interface IModuleMessage
 {
     /// <summary>
     /// Unique identifier for this message instance.
+    /// Together with Timestamp, identifies one message independently of its payload type.
     /// </summary>
     Guid MessageId { get; }
     

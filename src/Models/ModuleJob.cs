@@ -3,4 +3,4 @@ namespace MelnoLia.AMS.Models;
 /// <summary>
 /// A queued operation against a module.
 /// </summary>
-public sealed record ModuleJob(string JobId, string Action, string ModuleId, string RequiredVersion, string Channel);
+public sealed record ModuleJob(string JobId, string Action, string ModuleId, string? RequiredVersion, string? Channel);

@@ -199,7 +199,7 @@ public sealed class AgentPluginReconcilerService : IAgentPluginReconciler
             JobId: Guid.NewGuid().ToString("N"),
             Action: action,
             ModuleId: moduleId,
-            Version: version,
+            RequiredVersion: version,
             Channel: channel);
         return _dispatcher.DispatchToAgentAsync(agentId, job, ct);
     }

@@ -70,7 +70,6 @@ public class DomainAwareNavigationEndpointProvider : INavigationEndpointProvider
         {
             EndPointType.Public => NavigationEndpointType.Public,
             EndPointType.Management => NavigationEndpointType.Management,
-            EndPointType.Both => NavigationEndpointType.Both,
             _ => NavigationEndpointType.Both
         };
     }

@@ -4,6 +4,8 @@ namespace MelnoLia.AMS.Services;
 
 /// <summary>
 /// Interface for deployment configuration management
+/// Service for managing MelnoLia deployment configuration.
+/// Handles single vs multi deployment modes and provides context-aware operations.
 /// </summary>
 public interface IDeploymentConfigurationService
 {
@@ -49,4 +51,19 @@ public class DeploymentInitializationResult
     /// </summary>
     public List<string> Errors { get; set; } = new();
     public List<string> Warnings { get; set; } = new();
+}
+
+/// <summary>
+/// The kinds of module change that IsOperationAllowed checks against the current deployment mode.
+/// </summary>
+public enum ModuleOperation
+{
+    /// <summary>
+    /// Install and Uninstall add or remove a module. Update changes its version, and Toggle enables
+    /// or disables it.
+    /// </summary>
+    Install,
+    Uninstall,
+    Update,
+    Toggle
 }

@@ -6,8 +6,6 @@ using Microsoft.Extensions.Logging;
 using MelnoLia.AMS.Interfaces;
 using AMSModuleContext = MelnoLia.AMS.Models.ModuleContext;
 using MelnoLia.AMS.Models;
-using MelnoLia.Core.Interfaces;
-using MelnoLia.Core.Models;
 
 namespace MelnoLia.AMS.Services;
 
