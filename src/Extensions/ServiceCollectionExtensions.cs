@@ -6,6 +6,7 @@ using MelnoLia.Core.Services;
 using System.Linq;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.JSInterop;
 
@@ -65,15 +66,14 @@ public static class ServiceCollectionExtensions
         // Storage service factory - registers IndexedDB or FileSystem storage based on platform
         services.AddScoped<IModuleStorage>(sp =>
         {
-            // Check if we're in a browser context (WASM)
-            var jsRuntime = sp.GetService<IJSRuntime>();
-            // IJSRuntime decides the platform: when it resolves, storage goes to IndexedDB,
+            // Check if we're in a browser context (WASM). An IJSRuntime resolves in every Blazor
+            // Server scope too, so the platform decides: in the browser storage goes to IndexedDB,
             // otherwise to the file system; the same test in the DependencyResolver factory picks
             // the installer, so the two stay in step.
-            if (jsRuntime != null)
+            if (OperatingSystem.IsBrowser())
             {
                 // Browser/WASM context - use IndexedDB
-                return new IndexedDBModuleStorage(jsRuntime);
+                return new IndexedDBModuleStorage(sp.GetRequiredService<IJSRuntime>());
             }
             else
             {
@@ -152,7 +152,7 @@ public static class ServiceCollectionExtensions
             }
             // Server-side installer - installs to file system
             var modulesPath = sp.GetRequiredService<IConfiguration>();
-            return new ModuleInstaller(primaryClient, modulesPath, logger);
+            return new ModuleInstaller(primaryClient, modulesPath, logger, sp.GetRequiredService<IServiceScopeFactory>());
         });
         
         // Register dependency resolver
@@ -181,11 +181,10 @@ public static class ServiceCollectionExtensions
             }
             // Exactly one installer is resolved and the other stays null, so DependencyResolver
             // receives one non-null installer per platform.
-            var jsRuntime = sp.GetService<IJSRuntime>();
             ModuleInstaller? serverInstaller = null;
             WasmModuleInstaller? wasmInstaller = null;
             
-            if (jsRuntime != null)
+            if (OperatingSystem.IsBrowser())
             {
                 // WASM context - use WasmModuleInstaller
                 wasmInstaller = sp.GetRequiredService<WasmModuleInstaller>();
@@ -291,6 +290,9 @@ public static class ServiceCollectionExtensions
 
         // Register module provider aggregator
         services.AddScoped<IModuleProvider, ModuleProvider>();
+
+        // Dashboard layouts are kept per browser, like the desktop layout
+        services.TryAddScoped<IDashboardLayoutStore, MelnoLia.AMS.Components.Dashboard.LocalStorageDashboardLayoutStore>();
         
         // Register module state synchronization service
         // This service ensures modules are properly loaded when a circuit is activated

@@ -105,6 +105,9 @@ public class DomainContextCircuitHandler : CircuitHandler
                 circuitContext.Hostname = resolvedContext.Hostname;
                 circuitContext.IsMultiDomainMode = resolvedContext.IsMultiDomainMode;
                 circuitContext.IsPlatformAdminMode = resolvedContext.IsPlatformAdminMode;
+                circuitContext.IsPlatformConfigurationLoaded = resolvedContext.IsPlatformConfigurationLoaded;
+                circuitContext.ShowPlatformSetup = resolvedContext.ShowPlatformSetup;
+                circuitContext.CurrentApp = resolvedContext.CurrentApp;
                 circuitContext.ShowHoldingPage = resolvedContext.ShowHoldingPage;
                 circuitContext.DefaultConnectionString = resolvedContext.DefaultConnectionString;
                 circuitContext.DefaultDatabaseProvider = resolvedContext.DefaultDatabaseProvider;
@@ -123,6 +126,9 @@ public class DomainContextCircuitHandler : CircuitHandler
             {
                 _logger.LogDebug("No DomainContext found in HttpContext.Items");
             }
+
+            // Bring module states in line with the circuit's domain configuration.
+            await _serviceProvider.GetRequiredService<ModuleStateSynchronizationService>().SynchronizeModuleStatesAsync();
         }
         catch (Exception ex)
         {

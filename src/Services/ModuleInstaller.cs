@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
@@ -17,13 +18,16 @@ public class ModuleInstaller
     private readonly IModuleRepositoryClient _repositoryClient;
     private readonly string _modulesPath;
     private readonly ILogger<ModuleInstaller> _logger;
+    private readonly IServiceScopeFactory? _scopeFactory;
 
     public ModuleInstaller(
         IModuleRepositoryClient repositoryClient,
         IConfiguration configuration,
-        ILogger<ModuleInstaller> logger)
+        ILogger<ModuleInstaller> logger,
+        IServiceScopeFactory? scopeFactory = null)
     {
         _repositoryClient = repositoryClient;
+        _scopeFactory = scopeFactory;
         _modulesPath = configuration["AMS:ModulesPath"] ?? "modules";
         _logger = logger;
 
@@ -87,6 +91,14 @@ public class ModuleInstaller
             File.Delete(packagePath);
 
             _logger.LogInformation("Successfully installed module {ModuleId} v{Version}", moduleId, module.Version);
+
+            // Activate it through the loader, from the same folder a restart loads it from
+            if (_scopeFactory != null)
+            {
+                using var scope = _scopeFactory.CreateScope();
+                await scope.ServiceProvider.GetRequiredService<ModuleLoader>()
+                    .LoadModuleFromDirectoryAsync(ModuleLoader.InstalledLibDirectory(installPath), moduleId);
+            }
 
             return InstallResult.Success(module, installPath);
         }

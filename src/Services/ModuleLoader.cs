@@ -39,8 +39,8 @@ public class ModuleLoader : IDisposable
         _moduleRegistry = moduleRegistry ?? throw new ArgumentNullException(nameof(moduleRegistry));
         _logger = loggerFactory.CreateLogger<ModuleLoader>();
 
-        // Get module directory from configuration
-        _moduleDirectory = configuration["Modules:Directory"] ?? Path.Combine(AppContext.BaseDirectory, "modules");
+        // Get module directory from configuration; assemblies load only from absolute paths
+        _moduleDirectory = Path.GetFullPath(configuration["Modules:Directory"] ?? Path.Combine(AppContext.BaseDirectory, "modules"));
 
         // Ensure module directory exists
         if (!Directory.Exists(_moduleDirectory))
@@ -76,7 +76,10 @@ public class ModuleLoader : IDisposable
         foreach (string moduleDir in moduleDirs)
         {
             string moduleName = Path.GetFileName(moduleDir);
-            string mainDll = Path.Combine(moduleDir, $"{moduleName}.dll");
+            string dllDir = File.Exists(Path.Combine(moduleDir, $"{moduleName}.dll"))
+                ? moduleDir
+                : FindInstalledVersionDirectory(moduleDir, moduleName) ?? moduleDir;
+            string mainDll = Path.Combine(dllDir, $"{moduleName}.dll");
             _logger.LogDebug("Checking subdirectory {DirName}, looking for DLL: {MainDll}, exists: {Exists}", 
                 moduleName, mainDll, File.Exists(mainDll));
 
@@ -84,7 +87,7 @@ public class ModuleLoader : IDisposable
             {
                 try
                 {
-                    if (await LoadModuleFromDirectoryAsync(moduleDir, moduleName))
+                    if (await LoadModuleFromDirectoryAsync(dllDir, moduleName))
                     {
                         // Only successful folder loads are recorded, so if a folder fails, a
                         // top-level DLL of the same name is still tried.
@@ -122,6 +125,24 @@ public class ModuleLoader : IDisposable
 
         _logger.LogInformation("Loaded {Count} modules", _moduleRegistry.Count);
     }
+
+    /// <summary>
+    /// Folder of a module package's DLLs once the installer has extracted it to installPath.
+    /// </summary>
+    public static string InstalledLibDirectory(string installPath) => Path.Combine(installPath, "lib", "net10.0");
+
+    /// <summary>
+    /// A module installed from the repository sits in {name}/{version}/lib/net10.0; the newest
+    /// installed version holding {name}.dll is loaded.
+    /// </summary>
+    private static string? FindInstalledVersionDirectory(string moduleDir, string moduleName) =>
+        Directory.GetDirectories(moduleDir)
+            .Select(versionDir => (Version: Version.TryParse(Path.GetFileName(versionDir), out var v) ? v : new Version(0, 0),
+                LibDir: InstalledLibDirectory(versionDir)))
+            .Where(candidate => File.Exists(Path.Combine(candidate.LibDir, $"{moduleName}.dll")))
+            .OrderByDescending(candidate => candidate.Version)
+            .Select(candidate => candidate.LibDir)
+            .FirstOrDefault();
 
     /// <summary>
     /// Loads a module from a directory (for trusted modules that should load their dependencies)

@@ -41,8 +41,12 @@ public class FileSystemModuleStorage : IModuleStorage
     
     public Task<Stream?> GetModuleAssemblyAsync(string moduleId, string version, string assemblyName)
     {
-        // Try both net9.0 and net8.0 paths
-        var assemblyPath = Path.Combine(_modulesPath, moduleId, version, "lib", "net9.0", assemblyName);
+        // Try the net10.0, net9.0 and net8.0 paths
+        var assemblyPath = Path.Combine(_modulesPath, moduleId, version, "lib", "net10.0", assemblyName);
+        if (!File.Exists(assemblyPath))
+        {
+            assemblyPath = Path.Combine(_modulesPath, moduleId, version, "lib", "net9.0", assemblyName);
+        }
         if (!File.Exists(assemblyPath))
         {
             assemblyPath = Path.Combine(_modulesPath, moduleId, version, "lib", "net8.0", assemblyName);
@@ -82,7 +86,7 @@ public class FileSystemModuleStorage : IModuleStorage
             {
                 var version = Path.GetFileName(versionDir);
                 
-                // Get assemblies from both net8.0 and net9.0
+                // Get assemblies from the net10.0, net9.0 and net8.0 folders
                 var assemblies = GetAssembliesInDirectory(versionDir);
                 
                 modules.Add(new InstalledModuleInfo
@@ -132,8 +136,8 @@ public class FileSystemModuleStorage : IModuleStorage
     {
         var assemblies = new List<string>();
         
-        // Check both net8.0 and net9.0 directories
-        var frameworks = new[] { "net9.0", "net8.0" };
+        // Check the net10.0, net9.0 and net8.0 directories
+        var frameworks = new[] { "net10.0", "net9.0", "net8.0" };
         
         foreach (var framework in frameworks)
         {
