@@ -129,7 +129,7 @@ public class ModuleLoader : IDisposable
     /// <summary>
     /// Folder of a module package's DLLs once the installer has extracted it to installPath.
     /// </summary>
-    public static string InstalledLibDirectory(string installPath) => Path.Combine(installPath, "lib", "net10.0");
+    public static string InstalledLibDirectory(string installPath) => Path.GetFullPath(Path.Combine(installPath, "lib", "net10.0"));
 
     /// <summary>
     /// A module installed from the repository sits in {name}/{version}/lib/net10.0; the newest
