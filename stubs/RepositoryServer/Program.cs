@@ -1,5 +1,8 @@
 // STAND-IN for the module repository and the domain/platform API, which this project does not
 // include. See RepositoryServerApp and the README for its routes and data folder.
-using MelnoLia.Stubs.RepositoryServer;
+namespace MelnoLia.Stubs.RepositoryServer;
 
-RepositoryServerApp.Create(args).Run();
+public static class Program
+{
+    public static void Main(string[] args) => RepositoryServerApp.Create(args).Run();
+}

@@ -1,0 +1,80 @@
+using System.Net;
+using System.Security.Claims;
+using Bunit;
+using Bunit.TestDoubles;
+using Radzen;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using MelnoLia.AMS.Components;
+using MelnoLia.AMS.Extensions;
+using MelnoLia.AMS.Models;
+using MelnoLia.AMS.Services;
+using Xunit;
+
+namespace MelnoLia.AMS.Tests;
+
+/// <summary>Job 1: the host starts with a module registered in DI and serves its pages.</summary>
+public class StartTests
+{
+    public static WebApplicationFactory<Program> Host(string modules, Action<IServiceCollection>? services = null,
+        params (string Key, string? Value)[] settings) =>
+        new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
+        {
+            builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(
+                new (string Key, string? Value)[] { ("Modules:Directory", modules), ("AMS:ModulesPath", modules), ("AMS:ModuleDirectory", modules), ("AMS:EnableHotReload", "false") }
+                    .Concat(settings).Select(s => KeyValuePair.Create(s.Key, s.Value))));
+            builder.ConfigureServices(s => { s.AddModule<SampleModule.SampleModule>(); services?.Invoke(s); });
+        });
+
+    [Fact]
+    public async Task Host_serves_module_pages_menu_endpoints_and_guards_protected_pages()
+    {
+        await using var factory = Host(Support.TempDir());
+        var client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+        var page = await client.GetStringAsync("/sample");
+        Assert.Contains("<h1>Sample page</h1>", page);
+        Assert.Contains("href=\"sample/admin\"", page);
+        Assert.Equal("pong", await client.GetStringAsync("/api/sample/ping"));
+
+        var guarded = await client.GetAsync("/sample/admin");
+        Assert.Equal(HttpStatusCode.Redirect, guarded.StatusCode);
+        Assert.Equal("/auth/login?returnUrl=%2Fsample%2Fadmin", guarded.Headers.Location!.PathAndQuery);
+
+        await client.PostAsync("/auth/login", new FormUrlEncodedContent(new Dictionary<string, string> { ["user"] = "bob", ["roles"] = "Editor" }));
+        Assert.Contains("Access Denied", await client.GetStringAsync("/sample/admin"));
+        await client.PostAsync("/auth/login", new FormUrlEncodedContent(new Dictionary<string, string> { ["user"] = "ann", ["roles"] = "Admin" }));
+        Assert.Contains("<h1>Sample admin</h1>", await client.GetStringAsync("/sample/admin"));
+    }
+
+    [Fact]
+    public void ModuleMenu_shows_admin_groups_only_to_admins()
+    {
+        using var ctx = new BunitContext();
+        var registry = new ModuleRegistry(Microsoft.Extensions.Logging.Abstractions.NullLogger<ModuleRegistry>.Instance);
+        registry.RegisterModule(new SampleModule.SampleModule());
+        ctx.Services.AddSingleton(registry);
+        ctx.Services.AddSingleton<IDomainAwareModuleRegistry>(new DomainAwareModuleRegistry(registry, new DomainContext(), null!, []));
+        ctx.Services.AddRadzenComponents();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var auth = ctx.AddAuthorization();
+
+        auth.SetAuthorized("bob");
+        auth.SetRoles("Editor");
+        Assert.DoesNotContain("sample/admin", ctx.Render<ModuleMenu>().Markup);
+
+        auth.SetRoles("Admin");
+        Assert.Contains("sample/admin", ctx.Render<ModuleMenu>().Markup);
+    }
+
+    [Fact]
+    public void Endpoint_roles_are_matched_ignoring_case_and_empty_roles_allow_everyone()
+    {
+        var endpoint = new ModuleEndPoint { Roles = "Admin, Editor" };
+        Assert.True(endpoint.CanAccess(["editor"]));
+        Assert.False(endpoint.CanAccess(["Viewer"]));
+        Assert.True(new ModuleEndPoint().CanAccess([]));
+    }
+}
