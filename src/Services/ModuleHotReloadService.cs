@@ -31,10 +31,10 @@ public class ModuleHotReloadService : IModuleHotReloadService, IDisposable
         if (_watcher != null)
             return;
         Directory.CreateDirectory(_modulesPath);
-        _watcher = new FileSystemWatcher(_modulesPath, "*.dll")
+        _watcher = new FileSystemWatcher(_modulesPath)
         {
             IncludeSubdirectories = true,
-            NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.Size
+            NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.Size
         };
         _watcher.Created += (_, e) => OnFileChanged(e.FullPath);
         _watcher.Changed += (_, e) => OnFileChanged(e.FullPath);
@@ -61,6 +61,11 @@ public class ModuleHotReloadService : IModuleHotReloadService, IDisposable
 
     private void OnFileChanged(string path)
     {
+        // A module folder copied in whole may hold its DLL before the folder itself is watched.
+        if (Directory.Exists(path))
+            path = Path.Combine(path, Path.GetFileName(path) + ".dll");
+        if (!path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || !File.Exists(path))
+            return;
         var name = Path.GetFileNameWithoutExtension(path);
         var folder = Path.GetDirectoryName(path)!;
         var isTopLevel = folder == _modulesPath;
