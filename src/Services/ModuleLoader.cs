@@ -168,7 +168,7 @@ public class ModuleLoader : IDisposable
             _loadContexts[moduleName] = loadContext;
             
             // Load the main assembly - dependencies will be resolved automatically from the same directory
-            Assembly assembly = loadContext.LoadFromAssemblyPath(assemblyPath);
+            Assembly assembly = LoadFromFile(loadContext, assemblyPath);
 
             // Find module classes
             Type[] allTypes = assembly.GetTypes();
@@ -236,7 +236,7 @@ public class ModuleLoader : IDisposable
             _loadContexts[assemblyName] = loadContext;
 
             // Load the assembly
-            Assembly assembly = loadContext.LoadFromAssemblyPath(assemblyPath);
+            Assembly assembly = LoadFromFile(loadContext, assemblyPath);
 
             // Find module classes
             List<Type> moduleTypes = assembly.GetTypes()
@@ -396,6 +396,16 @@ public class ModuleLoader : IDisposable
             services,
             isDevelopment
         );
+    }
+
+    /// <summary>
+    /// Loads from a copy of the file's bytes: the runtime caches images by path, so a module DLL
+    /// replaced on disk would otherwise load again as its old build.
+    /// </summary>
+    private static Assembly LoadFromFile(AssemblyLoadContext loadContext, string assemblyPath)
+    {
+        using var stream = new MemoryStream(File.ReadAllBytes(assemblyPath));
+        return loadContext.LoadFromStream(stream);
     }
 
     /// <summary>
