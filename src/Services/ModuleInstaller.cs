@@ -191,7 +191,8 @@ public class ModuleInstaller
         foreach (var moduleDir in Directory.GetDirectories(_modulesPath))
         {
             var moduleId = Path.GetFileName(moduleDir);
-            if (moduleId == "cache")
+            // "cache" holds downloads and "data" the loader's module data folders
+            if (moduleId == "cache" || moduleId == "data")
                 continue;
 
             foreach (var versionDir in Directory.GetDirectories(moduleDir))

@@ -79,8 +79,8 @@ public class FileSystemModuleStorage : IModuleStorage
         {
             var moduleId = Path.GetFileName(moduleDir);
             
-            // Skip cache directory
-            if (moduleId == "cache") continue;
+            // Skip the cache directory and the loader's module data directory
+            if (moduleId == "cache" || moduleId == "data") continue;
             
             foreach (var versionDir in Directory.GetDirectories(moduleDir))
             {
