@@ -1,0 +1,198 @@
+using Microsoft.AspNetCore.Http;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using MelnoLia.AMS.Middleware;
+using MelnoLia.AMS.Services;
+using Xunit;
+
+namespace MelnoLia.AMS.Tests;
+
+/// <summary>
+/// Jobs 5 and 6: domains, platform setup and the tenant database. One class, because the domain
+/// service's cache is shared by the whole process.
+/// </summary>
+public class DomainTests
+{
+    private static Task<StubServer> DomainServer(bool withPlatform = true) => StubServer.StartAsync(data =>
+    {
+        if (withPlatform)
+            File.WriteAllText(Path.Combine(data, "platform.json"), """
+                { "id": "platform", "displayName": "Platform", "hostname": "admin.test",
+                  "hostnameAliasesJson": "[\"ops.test\"]", "enabledModuleIds": ["Sample"] }
+                """);
+        File.WriteAllText(Path.Combine(data, "domains.json"), """
+            [ { "id": "t1", "hostname": "shop.test", "displayName": "Shop", "connectionString": "Data Source=shop.db",
+                "enabledModuleIds": ["Sample"], "isPrimary": true, "isActive": true },
+              { "id": "t2", "hostname": "closed.test", "displayName": "Closed", "isActive": false } ]
+            """);
+    });
+
+    private static async Task<(ServiceProvider Services, IDomainService Domains)> Domains(StubServer server, params (string, string?)[] settings)
+    {
+        var services = Support.Services(Support.HostConfig(Support.TempDir(), server.Url,
+            new[] { ("MelnoLia:DeploymentMode", (string?)"Multi") }.Concat(settings).ToArray()));
+        var domains = services.GetRequiredService<IDomainService>();
+        await domains.RefreshCacheAsync();
+        await domains.RefreshPlatformConfigurationAsync();
+        return (services, domains);
+    }
+
+    private static async Task<DomainContext> Resolve(ServiceProvider services, string host)
+    {
+        var scope = services.CreateScope();
+        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        context.Request.Host = new HostString(host);
+        await new DomainResolutionMiddleware(_ => Task.CompletedTask, NullLogger<DomainResolutionMiddleware>.Instance,
+            services.GetRequiredService<IConfiguration>()).InvokeAsync(context);
+        return (DomainContext)context.Items["DomainContext"]!;
+    }
+
+    [Fact]
+    public async Task Requests_resolve_to_platform_tenant_or_fallback()
+    {
+        await using var server = await DomainServer();
+        var (services, _) = await Domains(server, ("MelnoLia:Domains:FallbackBehavior", "PlatformAdmin"));
+        using var _s = services;
+        services.GetRequiredService<ModuleRegistry>().RegisterModule(new SampleModule.SampleModule());
+
+        var platform = await Resolve(services, "ops.test");
+        Assert.True(platform.IsPlatformAdminMode);
+        Assert.Equal(["Sample"], platform.EnabledModuleIds);
+
+        var tenant = await Resolve(services, "shop.test");
+        Assert.True(tenant.IsTenantMode);
+        Assert.Equal("Data Source=shop.db", tenant.ConnectionString);
+
+        Assert.True((await Resolve(services, "unknown.test")).IsPlatformAdminMode);
+
+        // Platform administration sees the modules of the platform configuration.
+        Assert.Equal("Sample", Assert.Single(new DomainAwareModuleRegistry(services.GetRequiredService<ModuleRegistry>(), platform,
+            services.GetRequiredService<IDomainService>(), []).GetEnabledModules()).Name);
+    }
+
+    [Theory]
+    [InlineData("RedirectToPrimary", 302, "http://shop.test/page")]
+    [InlineData("UseDefault", 200, "t1")]
+    [InlineData("HoldingPage", 200, "holding")]
+    [InlineData("ShowError", 200, "default")]
+    public async Task Unknown_hosts_follow_the_configured_fallback(string behavior, int status, string expected)
+    {
+        await using var server = await DomainServer();
+        var (services, _) = await Domains(server, ("MelnoLia:Domains:FallbackBehavior", behavior));
+        using var _s = services;
+        var context = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider };
+        context.Request.Host = new HostString("unknown.test");
+        context.Request.Scheme = "http";
+        context.Request.Path = "/page";
+        await new DomainResolutionMiddleware(_ => Task.CompletedTask, NullLogger<DomainResolutionMiddleware>.Instance,
+            services.GetRequiredService<IConfiguration>()).InvokeAsync(context);
+        var domain = (DomainContext)context.Items["DomainContext"]!;
+
+        Assert.Equal(status, context.Response.StatusCode);
+        var seen = status == 302 ? context.Response.Headers.Location.ToString() : domain.ShowHoldingPage ? "holding" : domain.DomainId;
+        Assert.Equal(expected, seen);
+        Assert.False(domain.IsPlatformAdminMode);
+    }
+
+    [Fact]
+    public async Task Without_a_platform_hostname_every_page_goes_to_setup()
+    {
+        await using var server = await DomainServer(withPlatform: false);
+        var (services, _) = await Domains(server);
+        using var _s = services;
+        var setup = await Resolve(services, "shop.test");
+        Assert.True(setup.ShowPlatformSetup);
+
+        foreach (var (path, redirected) in new[] { ("/orders", true), ("/admin/setup", false), ("/_blazor", false), ("/site.css", false) })
+        {
+            var context = new DefaultHttpContext { RequestServices = new ServiceCollection().AddSingleton(setup).BuildServiceProvider() };
+            context.Request.Path = path;
+            await new PlatformSetupMiddleware(_ => Task.CompletedTask).InvokeAsync(context);
+            Assert.Equal(redirected ? "/admin/setup" : "", context.Response.Headers.Location.ToString());
+        }
+    }
+
+    [Fact]
+    public async Task Domain_service_manages_domains_through_the_api()
+    {
+        await using var server = await DomainServer();
+        var (services, domains) = await Domains(server);
+        using var _s = services;
+
+        Assert.Null(await domains.ResolveDomainAsync("closed.test"));
+        Assert.Equal("t1", (await domains.ResolveDomainAsync("www.shop.test"))!.Id);
+
+        var blog = (await domains.CreateDomainAsync(new CreateDomainRequest { Hostname = "blog.test", EnabledModuleIds = ["Blog"] }))!;
+        Assert.Equal("blog.test", (await domains.GetDomainByIdAsync(blog.Id))!.Hostname);
+        await domains.SetDomainModulesAsync(blog.Id, ["Blog", "Sample"]);
+        Assert.True(domains.IsModuleEnabledForDomain(blog.Id, "Sample"));
+        Assert.False(domains.IsModuleEnabledForDomain(blog.Id, "Shop"));
+        Assert.True(await domains.SetDomainActiveAsync(blog.Id, false));
+        Assert.Null(await domains.ResolveDomainAsync("blog.test"));
+        await domains.SetPrimaryDomainAsync(blog.Id);
+        Assert.Equal(blog.Id, (await domains.GetDefaultDomainAsync())!.Id);
+        await domains.DeleteDomainAsync(blog.Id);
+        Assert.DoesNotContain(await domains.GetAllDomainsAsync(), d => d.Id == blog.Id);
+        Assert.False(await domains.SetDomainActiveAsync("nope", true));
+
+        var file = Path.Combine(Support.TempDir(), "probe.db");
+        Assert.True((await domains.TestDatabaseConnectionAsync($"Data Source={file}", "SQLite")).Success);
+        Assert.False((await domains.TestDatabaseConnectionAsync("Host=x", "PostgreSQL")).Success);
+        Assert.Equal(["Sample"], domains.GetPlatformEnabledModules());
+    }
+
+    [Fact]
+    public async Task Domains_fall_back_to_configuration_when_the_api_is_unreachable()
+    {
+        using var services = Support.Services(Support.HostConfig(Support.TempDir(), "http://127.0.0.1:9",
+            ("MelnoLia:Domains:Configured:0:Hostname", "local.test"),
+            ("MelnoLia:Domains:Configured:0:Modules:0", "Sample"),
+            ("MelnoLia:Domains:Default:ConnectionString", "Data Source=fallback.db")));
+        var domains = services.GetRequiredService<IDomainService>();
+        await domains.RefreshCacheAsync();
+
+        Assert.Equal(["Sample"], (await domains.ResolveDomainAsync("local.test"))!.EnabledModuleIds);
+        Assert.Equal("Data Source=fallback.db", (await domains.GetDefaultDomainAsync())!.ConnectionString);
+    }
+
+    [Fact]
+    public async Task Domain_registry_filters_modules_by_mode()
+    {
+        await using var server = await DomainServer();
+        var (services, domains) = await Domains(server);
+        using var _s = services;
+        var registry = services.GetRequiredService<ModuleRegistry>();
+        registry.RegisterModule(new SampleModule.SampleModule());
+        registry.RegisterModule(new SampleModule.SampleModule { Name = "Settings" });
+        registry.RegisterModule(new SampleModule.SampleModule { Name = "Other" });
+        IEnumerable<string> Visible(DomainContext context) =>
+            new DomainAwareModuleRegistry(registry, context, domains, []).GetEnabledModules().Select(m => m.Name).Order();
+
+        Assert.Equal(["Other", "Sample", "Settings"], Visible(new DomainContext()));
+        var tenant = await Resolve(services, "shop.test");
+        Assert.Equal(["Sample", "Settings"], Visible(tenant));
+        Assert.Empty(Visible(new DomainContext { IsMultiDomainMode = true, IsPlatformAdminMode = true, EnabledModuleIds = ["Sample"] }));
+
+        // Opening a tenant circuit brings the global module states in line with the tenant.
+        await new ModuleStateSynchronizationService(registry, domains, tenant, NullLogger<ModuleStateSynchronizationService>.Instance)
+            .SynchronizeModuleStatesAsync();
+        Assert.False(registry.GetModule("Other")!.Enabled);
+        Assert.True(registry.GetModule("Sample")!.Enabled);
+    }
+
+    [Fact]
+    public async Task Tenant_database_is_created_with_its_users_table_on_the_first_request()
+    {
+        var file = Path.Combine(Support.TempDir(), "db", "tenant.db");
+        await using var factory = StartTests.Host(Support.TempDir(), null, ("MelnoLia:Database:ConnectionString", $"Data Source={file}"));
+        Assert.Contains("Sample page", await factory.CreateClient().GetStringAsync("/sample"));
+
+        using var connection = new SqliteConnection($"Data Source={file}");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = 'Users'";
+        Assert.Equal(1L, command.ExecuteScalar());
+    }
+}
