@@ -30,12 +30,14 @@ public class RepositoryPolicyClient : RepositoryHttpClient, ITenantTargetPolicyC
 
     public async Task<IReadOnlyList<TenantTargetPolicyDto>> ListAsync(Guid? tenantId, bool includeNullTenant, CancellationToken ct = default) =>
         await GetJsonAsync<List<TenantTargetPolicyDto>>(
-            $"api/tenant-target-policies?tenantId={tenantId}&includeNullTenant={includeNullTenant}", ct) ?? new();
+            $"api/tenant-target-policies?includeNullTenant={includeNullTenant}{Query("tenantId", tenantId)}", ct) ?? new();
 
     public async Task<IReadOnlyList<AgentRoleDto>> ListForAgentAsync(Guid agentId, CancellationToken ct = default) =>
         await GetJsonAsync<List<AgentRoleDto>>($"api/agents/{agentId}/roles", ct) ?? new();
 
     public async Task<IReadOnlyList<RoleTargetPolicyDto>> ListAsync(Guid? roleId, Guid? agentId, bool includeNullRole, CancellationToken ct = default) =>
         await GetJsonAsync<List<RoleTargetPolicyDto>>(
-            $"api/role-target-policies?roleId={roleId}&agentId={agentId}&includeNullRole={includeNullRole}", ct) ?? new();
+            $"api/role-target-policies?includeNullRole={includeNullRole}{Query("roleId", roleId)}{Query("agentId", agentId)}", ct) ?? new();
+
+    private static string Query(string name, Guid? value) => value is Guid id ? $"&{name}={id}" : "";
 }
