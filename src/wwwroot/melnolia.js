@@ -14,7 +14,8 @@
         init: function (dotNetRef, gridId, options) {
             const grid = GridStack.init(options, '#' + gridId);
             grid.setStatic(true);
-            grid.on('change', (event, items) => dotNetRef.invokeMethodAsync('OnLayoutChanged', placements(items)));
+            // Every placement is reported, so the saved layout restores the whole grid as it is.
+            grid.on('change', () => dotNetRef.invokeMethodAsync('OnLayoutChanged', placements(grid.engine.nodes)));
             grids[gridId] = grid;
         },
         setEditMode: function (gridId, editing) {

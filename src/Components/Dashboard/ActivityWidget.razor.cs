@@ -93,7 +93,7 @@ public class ActivityWidget : ComponentBase
             builder.OpenComponent<RadzenTimeline>(2);
             // This fragment runs when RadzenTimeline renders its child content, not now, and reads
             // Items and MaxItems at that moment.
-            builder.AddAttribute(3, "ChildContent", (RenderFragment)(timeline =>
+            builder.AddAttribute(3, "Items", (RenderFragment)(timeline =>
             {
                 // Take() with zero or a negative MaxItems yields nothing, which leaves an empty
                 // timeline rather than the empty-state message. With 25 items and the default of
