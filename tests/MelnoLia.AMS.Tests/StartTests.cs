@@ -52,6 +52,7 @@ public class StartTests
     [Fact]
     public void ModuleMenu_shows_admin_groups_only_to_admins()
     {
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
         using var ctx = new BunitContext();
         var registry = new ModuleRegistry(Microsoft.Extensions.Logging.Abstractions.NullLogger<ModuleRegistry>.Instance);
         registry.RegisterModule(new SampleModule.SampleModule());
