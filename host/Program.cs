@@ -25,7 +25,11 @@ builder.Services.AddSignalR();
 builder.Services.AddDbContext<TenantDbContext>((sp, options) =>
     options.UseSqlite(sp.GetRequiredService<DomainContext>().ConnectionString));
 builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
-    .AddCookie(options => options.LoginPath = "/auth/login");
+    .AddCookie(options =>
+    {
+        options.LoginPath = "/auth/login";
+        options.Cookie.Name = "MelnoLiaAuth";
+    });
 builder.Services.AddAuthorization();
 
 var app = builder.Build();

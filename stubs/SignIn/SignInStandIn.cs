@@ -1,6 +1,6 @@
 // STAND-IN for the portal's sign-in service, which is not part of this project. A plain form signs
 // the visitor in with the cookie scheme under the user name and roles typed in; no password is
-// checked. Compiled into the host (host/MelnoLia.AMS.Host.csproj) and named in the README.
+// checked; the cookie is the host's MelnoLiaAuth. Compiled into the host (host/MelnoLia.AMS.Host.csproj) and named in the README.
 using System.Security.Claims;
 using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Authentication;

@@ -129,7 +129,7 @@ public class DesktopShellTests
         });
         ctx.Render<SmokeTestBoot>();
         ctx.JSInterop.VerifyInvoke("__smokeSetReady");
-        Assert.Equal(new[] { "/a-first", "/sample", "/sample/admin", "/sample/dashboard", "/sample/desktop" },
+        Assert.Equal(new[] { "/a-first", "/api/sample/ping", "/sample", "/sample/admin", "/sample/dashboard", "/sample/debug", "/sample/desktop", "/sample/menu" },
             (string[])ctx.JSInterop.VerifyInvoke("__smokeSetRoutes").Arguments[0]!);
     }
 }

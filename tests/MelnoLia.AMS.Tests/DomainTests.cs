@@ -183,6 +183,23 @@ public class DomainTests
     }
 
     [Fact]
+    public async Task Unusable_tenant_database_is_reported_in_the_domain_context()
+    {
+        using var services = Support.Services(Support.Config(), s => s.AddDbContext<Data.TenantDbContext>((sp, o) =>
+            Microsoft.EntityFrameworkCore.SqliteDbContextOptionsBuilderExtensions.UseSqlite(o, sp.GetRequiredService<DomainContext>().ConnectionString)));
+        var scope = services.CreateScope().ServiceProvider;
+        var domain = scope.GetRequiredService<DomainContext>();
+        var blocker = Path.Combine(Support.TempDir(), "file");
+        File.WriteAllText(blocker, "");
+        domain.DefaultConnectionString = $"Data Source={blocker}/tenant.db";
+        await new TenantDatabaseMiddleware(_ => Task.CompletedTask, NullLogger<TenantDatabaseMiddleware>.Instance)
+            .InvokeAsync(new DefaultHttpContext { RequestServices = scope });
+        Assert.True(domain.DatabaseStatus.IsConfigured);
+        Assert.False(domain.DatabaseStatus.IsAccessible);
+        Assert.NotNull(domain.DatabaseStatus.ErrorMessage);
+    }
+
+    [Fact]
     public async Task Tenant_database_is_created_with_its_users_table_on_the_first_request()
     {
         var file = Path.Combine(Support.TempDir(), "db", "tenant.db");

@@ -48,6 +48,12 @@ public class ProductTests
         Assert.True((await reopened.UpdateProductAsync()).Success);
         Assert.Equal("2.0.0", reopened.GetCurrentProduct()!.Version);
 
+        server.Write("products/other.json", """{ "id": "other", "version": "v3.0.0-beta", "modules": [ { "moduleId": "Extra" } ] }""");
+        Assert.True((await reopened.SwitchProductAsync("other")).Success);
+        Assert.Equal("other", reopened.GetCurrentProduct()!.ProductId);
+        server.Write("products/other-2.json", """{ "id": "other", "version": "v3.1.0+build5", "modules": [ { "moduleId": "Extra" } ] }""");
+        Assert.True((await reopened.CheckForProductUpdateAsync())!.UpdateAvailable);
+
         Assert.True((await reopened.UninstallProductAsync()).Success);
         Assert.False(File.Exists(Path.Combine(modules, "product.json")));
     }

@@ -29,6 +29,11 @@ public class RepositoryTests
         Assert.True(services.GetRequiredService<ModuleRegistry>().IsModuleRegistered("Sample"));
         Assert.Equal("1.0.0", Assert.Single(services.GetRequiredService<ModuleInstaller>().GetInstalledModules()).Version);
         Assert.True((await services.GetRequiredService<ModuleInstaller>().InstallModuleAsync("SampleModule")).WasAlreadyInstalled);
+
+        Assert.True(await services.GetRequiredService<ModuleInstaller>().UninstallModuleAsync("SampleModule", "1.0.0"));
+        Assert.Empty(services.GetRequiredService<ModuleInstaller>().GetInstalledModules());
+        Assert.Equal("Module 'Nope' not found in repository", (await services.GetRequiredService<ModuleInstaller>().InstallModuleAsync("Nope")).ErrorMessage);
+        Assert.Equal("Module 'SampleModule' not found in repository", (await services.GetRequiredService<ModuleInstaller>().InstallModuleAsync("SampleModule", "9.9.9")).ErrorMessage);
     }
 
     /// <summary>Serves the repository's answers with one field of the package description altered.</summary>

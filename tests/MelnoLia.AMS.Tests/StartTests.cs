@@ -37,6 +37,8 @@ public class StartTests
         var page = await client.GetStringAsync("/sample");
         Assert.Contains("<h1>Sample page</h1>", page);
         Assert.Contains("href=\"sample/admin\"", page);
+        Assert.DoesNotContain("href=\"sample/maintenance\"", page);
+        Assert.DoesNotContain("href=\"api/sample/ping\"", page);
         Assert.Equal("pong", await client.GetStringAsync("/api/sample/ping"));
 
         var guarded = await client.GetAsync("/sample/admin");
@@ -68,6 +70,24 @@ public class StartTests
 
         auth.SetRoles("Admin");
         Assert.Contains("sample/admin", ctx.Render<ModuleMenu>().Markup);
+    }
+
+    [Fact]
+    public void Registry_refuses_duplicates_and_lists_only_enabled_endpoints_and_widgets()
+    {
+        var registry = new ModuleRegistry(Microsoft.Extensions.Logging.Abstractions.NullLogger<ModuleRegistry>.Instance);
+        var sample = new SampleModule.SampleModule();
+        sample.Widgets[0].Enabled = false;
+        Assert.True(registry.RegisterModule(sample));
+        Assert.False(registry.RegisterModule(new SampleModule.SampleModule()));
+        Assert.All(registry.GetAllEndPoints(), e => Assert.Equal("Sample", e.ModuleName));
+        Assert.DoesNotContain(registry.GetAllWidgets(), w => w.Id == "sample-stat");
+        Assert.Equal(["/api/sample/ping"], registry.GetEndPointsByType(EndPointType.Api).Select(e => e.Path));
+
+        Assert.True(registry.SetModuleState("Sample", false));
+        Assert.False(registry.SetModuleState("Sample", false));
+        Assert.Empty(registry.GetAllEndPoints());
+        Assert.Empty(registry.GetAllWidgets());
     }
 
     [Fact]

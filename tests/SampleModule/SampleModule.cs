@@ -24,6 +24,10 @@ public class SampleModule : AppModuleBase, IServerModule
         new() { Text = "Sample admin", Path = "/sample/admin", Type = EndPointType.Management, Roles = "Admin" },
         new() { Text = "Dashboard", Path = "/sample/dashboard", Type = EndPointType.Public, Anonymous = true },
         new() { Text = "Desktop", Path = "/sample/desktop", Type = EndPointType.Public, Anonymous = true },
+        new() { Text = "Menu", Path = "/sample/menu", Type = EndPointType.Public, Anonymous = true },
+        new() { Text = "Ping", Path = "/api/sample/ping", Type = EndPointType.Api, Anonymous = true },
+        new() { Text = "Maintenance", Path = "/sample/maintenance", Type = EndPointType.Hidden },
+        new() { Text = "Debug", Path = "/sample/debug", Type = EndPointType.Development },
     ];
 
     /// <summary>One widget of each kind; the list is kept so widget ids stay stable.</summary>
