@@ -47,15 +47,10 @@ public static class Support
         services.AddSingleton(configuration);
         services.AddLogging();
         services.AddMelnoLiaAMS(configuration, o => { o.AutoRegisterModules = false; o.EnableHotReload = false; });
-        services.AddMelnoLiaModuleRepositoryFor(configuration);
-        more?.Invoke(services);
-        return services.BuildServiceProvider();
-    }
-
-    private static void AddMelnoLiaModuleRepositoryFor(this IServiceCollection services, IConfiguration configuration)
-    {
         ModuleRepository.ModuleRepositoryServiceExtensions.AddMelnoLiaModuleRepository(services);
         services.AddDeploymentServices(configuration);
+        more?.Invoke(services);
+        return services.BuildServiceProvider();
     }
 
     /// <summary>Settings pointing the three module-folder keys at one folder and the repository at a server.</summary>
