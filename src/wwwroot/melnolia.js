@@ -29,7 +29,7 @@
             (function attach() {
                 const el = document.querySelector('#' + gridId + ' > [gs-id="' + CSS.escape(widgetId) + '"]');
                 if (el && !el.gridstackNode) {
-                    grid.makeWidget(el, { x: x, y: y, w: w, h: h, minW: minW, minH: minH, maxW: maxW, maxH: maxH });
+                    grid.makeWidget(el, { id: widgetId, x: x, y: y, w: w, h: h, minW: minW, minH: minH, maxW: maxW, maxH: maxH });
                 } else if (!el && tries++ < 60) {
                     requestAnimationFrame(attach);
                 }
