@@ -70,8 +70,8 @@ public class DependencyResolver
         HashSet<string> visited)
     {
         // The key includes the version, so the same module at a different version is not seen as a
-        // repeat. Keys are never removed from visited, so any second arrival at the same
-        // module@version is reported as circular.
+        // repeat. visited holds the modules on the current path, so only a module met again on its
+        // own path is reported as circular; a module reached by two paths is not.
         var moduleKey = $"{moduleId}@{version}";
         if (visited.Contains(moduleKey))
         {
@@ -79,8 +79,6 @@ public class DependencyResolver
             result.Errors.Add($"Circular dependency detected: {moduleKey}");
             return;
         }
-
-        visited.Add(moduleKey);
 
         // Get module dependencies
         var versions = await _repositoryClient.GetModuleVersionsAsync(moduleId);
@@ -92,6 +90,8 @@ public class DependencyResolver
             result.Errors.Add($"Module '{moduleId}' version '{version}' not found");
             return;
         }
+
+        visited.Add(moduleKey);
 
         // Process each dependency
         foreach (var dependency in module.Dependencies)
@@ -119,8 +119,9 @@ public class DependencyResolver
                 continue;
             }
 
-            // Add to dependencies to install
-            result.Dependencies.Add(compatibleVersion);
+            // Add to dependencies to install, once even when two modules depend on it
+            if (!result.Dependencies.Any(d => d.Id == compatibleVersion.Id && d.Version == compatibleVersion.Version))
+                result.Dependencies.Add(compatibleVersion);
 
             // Recursively resolve dependencies of this dependency
             await ResolveDependenciesRecursiveAsync(
@@ -129,6 +130,8 @@ public class DependencyResolver
                 result, 
                 visited);
         }
+
+        visited.Remove(moduleKey);
     }
 
     /// <summary>

@@ -93,6 +93,7 @@ public static class RepositoryServerApp
             if (product == null)
                 return Results.NotFound();
             var warnings = new List<string>();
+            var compatible = true;
             foreach (var module in product["modules"]?.AsArray().OfType<JsonObject>() ?? [])
             {
                 var moduleId = (string?)module["moduleId"] ?? "";
@@ -102,8 +103,12 @@ public static class RepositoryServerApp
                     warnings.Add($"Module '{moduleId}' is not in the repository");
                 else if (constraint != null && !available.Any(p => Satisfies(p.Version, constraint)))
                     warnings.Add($"No version of module '{moduleId}' meets '{constraint}'");
+                else
+                    continue;
+                // Only a required module that cannot be had makes the product incompatible.
+                compatible &= !((bool?)module["required"] ?? true);
             }
-            return Results.Ok(new { IsCompatible = warnings.Count == 0, Warnings = warnings });
+            return Results.Ok(new { IsCompatible = compatible, Warnings = warnings });
         });
 
         // --- Domains and platform ------------------------------------------------------------
@@ -205,9 +210,12 @@ public static class RepositoryServerApp
             using var stream = entry.Open();
             var metadata = XDocument.Load(stream).Root!.Elements().First(e => e.Name.LocalName == "metadata");
             string? Field(string name) => metadata.Elements().FirstOrDefault(e => e.Name.LocalName == name)?.Value;
-            // NuGet's "version" of a dependency is its minimum version.
+            // NuGet's "version" of a dependency is its minimum version; "[x]" is exactly x.
+            static string Constraint(string range) => range.StartsWith('[') && range.EndsWith(']') && !range.Contains(',')
+                ? range[1..^1].Trim()
+                : ">=" + range.Trim('[', ']', '(', ')').Split(',')[0];
             var dependencies = metadata.Descendants().Where(e => e.Name.LocalName == "dependency")
-                .Select(d => new Dependency((string)d.Attribute("id")!, ">=" + ((string?)d.Attribute("version") ?? "0").Trim('[', ']', '(', ')').Split(',')[0]))
+                .Select(d => new Dependency((string)d.Attribute("id")!, Constraint((string?)d.Attribute("version") ?? "0")))
                 .DistinctBy(d => d.ModuleId, StringComparer.OrdinalIgnoreCase)
                 .ToList();
             return new Package(file, Field("id")!, Field("version")!, Field("description"), dependencies);

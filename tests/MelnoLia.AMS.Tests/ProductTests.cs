@@ -59,7 +59,7 @@ public class ProductTests
     }
 
     [Fact]
-    public async Task Product_whose_modules_the_repository_cannot_serve_is_refused()
+    public async Task Product_whose_required_modules_the_repository_cannot_serve_is_refused()
     {
         await using var server = await Repository();
         server.Write("products/broken.json", """
@@ -75,6 +75,14 @@ public class ProductTests
         Assert.Contains("Module 'Missing' is not in the repository", result.ErrorMessage);
         Assert.Null(installer.GetCurrentProduct());
         Assert.False((await installer.InstallProductAsync("unknown")).Success);
+
+        server.Write("products/partial.json", """
+            { "id": "partial", "version": "1.0.0", "modules": [ { "moduleId": "SampleModule" }, { "moduleId": "Missing", "required": false } ] }
+            """);
+        var partial = await installer.InstallProductAsync("partial");
+        Assert.True(partial.Success, partial.ErrorMessage);
+        Assert.Equal(["SampleModule"], partial.InstalledModules);
+        Assert.Equal(["Missing"], partial.FailedModules);
     }
 
     [Fact]

@@ -70,12 +70,17 @@ public class RepositoryTests
     }
 
     [Fact]
-    public async Task Dependencies_install_first_and_cycles_or_unmet_constraints_stop_the_install()
+    public async Task Dependencies_install_first_once_each_and_cycles_or_unmet_constraints_stop_the_install()
     {
         await using var server = await StubServer.StartAsync();
         server.AddPackage("Base", "1.0.0");
         server.AddPackage("Base", "2.0.0");
         server.AddPackage("App", "1.0.0", ("Base", "2.0.0"));
+        server.AddPackage("Pinned", "1.0.0", ("Base", "[1.0.0]"));
+        server.AddPackage("Top", "1.0.0", ("Left", "1.0.0"), ("Right", "1.0.0"));
+        server.AddPackage("Left", "1.0.0", ("Bottom", "1.0.0"));
+        server.AddPackage("Right", "1.0.0", ("Bottom", "1.0.0"));
+        server.AddPackage("Bottom", "1.0.0");
         server.AddPackage("Needy", "1.0.0", ("Base", "3.0.0"));
         server.AddPackage("Ping", "1.0.0", ("Pong", "1.0.0"));
         server.AddPackage("Pong", "1.0.0", ("Ping", "1.0.0"));
@@ -85,6 +90,11 @@ public class RepositoryTests
         var app = await resolver.InstallWithDependenciesAsync("App");
         Assert.True(app.IsSuccess, string.Join(";", app.Errors));
         Assert.Equal("2.0.0", Assert.Single(app.InstalledDependencies).Version);
+        Assert.Equal("1.0.0", Assert.Single((await resolver.InstallWithDependenciesAsync("Pinned")).InstalledDependencies).Version);
+
+        var diamond = await resolver.InstallWithDependenciesAsync("Top");
+        Assert.True(diamond.IsSuccess, string.Join(";", diamond.Errors));
+        Assert.Equal(["Left", "Bottom", "Right"], diamond.InstalledDependencies.Select(d => d.Id));
 
         var needy = await resolver.InstallWithDependenciesAsync("Needy");
         Assert.False(needy.IsSuccess);
