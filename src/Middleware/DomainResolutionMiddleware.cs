@@ -48,6 +48,9 @@ public class DomainResolutionMiddleware
             // Any exception inside resolution is logged and swallowed there, so the request always
             // continues with whatever state was set before the failure.
             await ResolveMultiDomainContextAsync(context, domainContext);
+            // The RedirectToPrimary fallback has answered the request (a redirect or a 404).
+            if (context.Response.StatusCode != StatusCodes.Status200OK)
+                return;
         }
         else
         {
@@ -189,8 +192,8 @@ public class DomainResolutionMiddleware
                 case DomainFallbackBehavior.RedirectToPrimary:
                     // Redirect to the primary platform domain
                     await HandleRedirectToPrimaryAsync(context, domainService);
-                    // Returns without resetting the context; the outer InvokeAsync still calls the
-                    // next middleware after the redirect is written.
+                    // Returns without resetting the context; the outer InvokeAsync sees the
+                    // answered response and calls no further middleware.
                     return; // Don't continue processing
 
                 case DomainFallbackBehavior.UseDefault:

@@ -126,9 +126,6 @@ public class DomainContextCircuitHandler : CircuitHandler
             {
                 _logger.LogDebug("No DomainContext found in HttpContext.Items");
             }
-
-            // Bring module states in line with the circuit's domain configuration.
-            await _serviceProvider.GetRequiredService<ModuleStateSynchronizationService>().SynchronizeModuleStatesAsync();
         }
         catch (Exception ex)
         {

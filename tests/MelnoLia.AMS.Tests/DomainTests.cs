@@ -1,3 +1,6 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Microsoft.AspNetCore.Components.Server.Circuits;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
@@ -73,27 +76,53 @@ public class DomainTests
     }
 
     [Theory]
-    [InlineData("RedirectToPrimary", 302, "http://shop.test/page")]
-    [InlineData("UseDefault", 200, "t1")]
-    [InlineData("HoldingPage", 200, "holding")]
-    [InlineData("ShowError", 200, "default")]
-    public async Task Unknown_hosts_follow_the_configured_fallback(string behavior, int status, string expected)
+    [InlineData("RedirectToPrimary", 302, "")]
+    [InlineData("UseDefault", 200, "<h1>Sample page</h1>")]
+    [InlineData("HoldingPage", 200, "<h1>Coming soon</h1>")]
+    [InlineData("ShowError", 200, "<h1>Unknown domain</h1>")]
+    public async Task Unknown_hosts_follow_the_configured_fallback(string behavior, int status, string body)
     {
         await using var server = await DomainServer();
-        var (services, _) = await Domains(server, ("MelnoLia:Domains:FallbackBehavior", behavior));
+        var (services, _) = await Domains(server);
         using var _s = services;
-        var context = new DefaultHttpContext { RequestServices = services.CreateScope().ServiceProvider };
-        context.Request.Host = new HostString("unknown.test");
-        context.Request.Scheme = "http";
-        context.Request.Path = "/page";
-        await new DomainResolutionMiddleware(_ => Task.CompletedTask, NullLogger<DomainResolutionMiddleware>.Instance,
-            services.GetRequiredService<IConfiguration>()).InvokeAsync(context);
-        var domain = (DomainContext)context.Items["DomainContext"]!;
+        await using var host = StartTests.Host(Support.TempDir(), null, ("MelnoLia:DeploymentMode", "Multi"),
+            ("MelnoLia:SharedAuth:ApiBaseUrl", server.Url), ("MelnoLia:Domains:FallbackBehavior", behavior));
+        var client = host.CreateClient(new() { BaseAddress = new Uri("http://unknown.test"), AllowAutoRedirect = false });
 
-        Assert.Equal(status, context.Response.StatusCode);
-        var seen = status == 302 ? context.Response.Headers.Location.ToString() : domain.ShowHoldingPage ? "holding" : domain.DomainId;
-        Assert.Equal(expected, seen);
-        Assert.False(domain.IsPlatformAdminMode);
+        var response = await client.GetAsync("/sample?x=1");
+        var text = await response.Content.ReadAsStringAsync();
+
+        Assert.Equal(status, (int)response.StatusCode);
+        Assert.Equal(status == 302 ? "http://shop.test/sample?x=1" : null, response.Headers.Location?.ToString());
+        Assert.Contains(body, text);
+        // Only the default domain's site shows the module's page and menu; a redirect has no body.
+        Assert.Equal(behavior == "UseDefault", text.Contains("Sample page"));
+        Assert.Equal(status == 302, text == "");
+    }
+
+    [Fact]
+    public async Task Opening_a_circuit_copies_the_request_domain_and_leaves_shared_module_states_alone()
+    {
+        await using var server = await DomainServer();
+        var (services, _) = await Domains(server);
+        using var _s = services;
+        await using var host = StartTests.Host(Support.TempDir(), null, ("MelnoLia:DeploymentMode", "Multi"), ("MelnoLia:SharedAuth:ApiBaseUrl", server.Url));
+        var registry = host.Services.GetRequiredService<ModuleRegistry>();
+        registry.RegisterModule(new SampleModule.SampleModule { Name = "Other" });
+        var circuitServices = host.Services.CreateScope().ServiceProvider;
+        var request = new DefaultHttpContext { RequestServices = circuitServices };
+        request.Items["DomainContext"] = await Resolve(services, "shop.test");
+        circuitServices.GetRequiredService<IHttpContextAccessor>().HttpContext = request;
+        // A Circuit has no public constructor; its Id is all the handlers read.
+        var circuit = (Circuit)RuntimeHelpers.GetUninitializedObject(typeof(Circuit));
+        typeof(Circuit).GetField("_circuitHost", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(circuit,
+            RuntimeHelpers.GetUninitializedObject(typeof(Circuit).Assembly.GetType("Microsoft.AspNetCore.Components.Server.Circuits.CircuitHost")!));
+
+        foreach (var handler in circuitServices.GetServices<CircuitHandler>())
+            await handler.OnCircuitOpenedAsync(circuit, default);
+
+        Assert.Equal("t1", circuitServices.GetRequiredService<DomainContext>().DomainId);
+        Assert.True(registry.GetModule("Other")!.Enabled);
     }
 
     [Fact]
@@ -175,7 +204,8 @@ public class DomainTests
         Assert.Equal(["Sample", "Settings"], Visible(tenant));
         Assert.Empty(Visible(new DomainContext { IsMultiDomainMode = true, IsPlatformAdminMode = true, EnabledModuleIds = ["Sample"] }));
 
-        // Opening a tenant circuit brings the global module states in line with the tenant.
+        // A host that synchronizes after loading its configuration brings the global module
+        // states in line with the domain.
         await new ModuleStateSynchronizationService(registry, domains, tenant, NullLogger<ModuleStateSynchronizationService>.Instance)
             .SynchronizeModuleStatesAsync();
         Assert.False(registry.GetModule("Other")!.Enabled);
