@@ -33,7 +33,7 @@ public class DesktopShellTests
         using var ctx = Context();
         (double, double)? moved = null;
         var icon = ctx.Render<DesktopIcon>(p => p.Add(i => i.Label, "Files").Add(i => i.OnMoved, at => moved = at));
-        icon.Find("button").PointerDown();
+        await icon.Find("button").PointerDownAsync(new());
         var drag = ctx.JSInterop.VerifyInvoke("ssDesktop.beginDrag");
         await icon.InvokeAsync(() => ((DotNetObjectReference<DesktopIcon>)drag.Arguments[1]!).Value.OnDragEnd(40, 50));
         Assert.Equal((40, 50), moved);
@@ -42,14 +42,14 @@ public class DesktopShellTests
         var changes = 0;
         var layer = ctx.Render<DesktopGadgetLayer>(p => p.Add(l => l.Gadgets, gadgets).Add(l => l.OnChanged, () => changes++));
         layer.WaitForAssertion(() => Assert.Contains("Orders today", layer.Markup));
-        layer.Find(".ss-gadget-bar").PointerDown();
+        await layer.Find(".ss-gadget-bar").PointerDownAsync(new());
         var handle = ctx.JSInterop.Invocations["ssDesktop.beginDrag"].Last().Arguments[1]!;
         await layer.InvokeAsync(() => (Task)handle.GetType().GetProperty("Value")!.GetValue(handle)!.GetType()
             .GetMethod("OnDragEnd")!.Invoke(handle.GetType().GetProperty("Value")!.GetValue(handle), [120.0, 30.0])!);
         Assert.Equal((120, 30), (gadgets[0].X, gadgets[0].Y));
-        layer.Find(".ss-gadget-collapse").Click();
+        await layer.Find(".ss-gadget-collapse").ClickAsync(new());
         Assert.True(gadgets[0].Collapsed);
-        layer.Find(".ss-gadget-remove").Click();
+        await layer.Find(".ss-gadget-remove").ClickAsync(new());
         Assert.Empty(gadgets);
         Assert.Equal(3, changes);
     }
