@@ -119,16 +119,16 @@ public class DependencyResolver
                 continue;
             }
 
-            // Add to dependencies to install, once even when two modules depend on it
-            if (!result.Dependencies.Any(d => d.Id == compatibleVersion.Id && d.Version == compatibleVersion.Version))
-                result.Dependencies.Add(compatibleVersion);
-
             // Recursively resolve dependencies of this dependency
             await ResolveDependenciesRecursiveAsync(
                 dependency.ModuleId, 
                 compatibleVersion.Version, 
                 result, 
                 visited);
+
+            // Add to dependencies to install after its own, once even when two modules depend on it
+            if (!result.Dependencies.Any(d => d.Id == compatibleVersion.Id && d.Version == compatibleVersion.Version))
+                result.Dependencies.Add(compatibleVersion);
         }
 
         visited.Remove(moduleKey);
@@ -177,8 +177,8 @@ public class DependencyResolver
             // Install dependencies first
             foreach (var dependency in resolution.Dependencies)
             {
-                // A failed dependency is recorded, but the remaining dependencies and the module
-                // itself are still installed.
+                // A failed dependency is recorded and stops the install: nothing that needs it is
+                // installed.
                 var (depSuccess, depError) = await InstallModuleInternalAsync(dependency.Id, dependency.Version);
                 if (depSuccess)
                 {
@@ -187,6 +187,7 @@ public class DependencyResolver
                 else
                 {
                     result.Errors.Add($"Failed to install dependency '{dependency.Id}': {depError}");
+                    return result;
                 }
             }
 
@@ -194,8 +195,6 @@ public class DependencyResolver
             var (moduleSuccess, moduleError) = await InstallModuleInternalAsync(moduleId, actualVersion);
             if (moduleSuccess)
             {
-                // IsSuccess reflects only the module's own install, so it can be true while Errors
-                // lists failed dependencies.
                 result.IsSuccess = true;
                 result.Module = module;
             }

@@ -83,8 +83,16 @@ public class ModuleInstaller
             // Create installation directory
             Directory.CreateDirectory(installPath);
 
-            // Extract package
-            ZipFile.ExtractToDirectory(packagePath, installPath, overwriteFiles: true);
+            // Extract package; a failed extraction leaves no half-installed folder behind
+            try
+            {
+                ZipFile.ExtractToDirectory(packagePath, installPath, overwriteFiles: true);
+            }
+            catch
+            {
+                Directory.Delete(installPath, recursive: true);
+                throw;
+            }
             _logger.LogInformation("Extracted module to {Path}", installPath);
 
             // Clean up cache
@@ -153,24 +161,26 @@ public class ModuleInstaller
             }
         }
 
-        // 2. Verify Ed25519 signature
-        if (module.Signature != null && module.Signature.Length > 0 &&
-            module.SignatureAlgorithm == "Ed25519")
+        // 2. Verify Ed25519 signature; a package without one is refused
+        if (module.Signature == null || module.Signature.Length == 0 ||
+            module.SignatureAlgorithm != "Ed25519")
         {
-            var publicKeyBytes = await _repositoryClient.GetPublicKeyAsync();
-            if (publicKeyBytes == null || publicKeyBytes.Length != 32)
-            {
-                return (false, "Could not retrieve repository public key for signature verification");
-            }
+            return (false, "Package has no Ed25519 signature");
+        }
 
-            var publicKey = new Ed25519PublicKeyParameters(publicKeyBytes, 0);
-            var verifier = new Ed25519Signer();
-            verifier.Init(false, publicKey);
-            verifier.BlockUpdate(packageBytes, 0, packageBytes.Length);
-            if (!verifier.VerifySignature(module.Signature!))
-            {
-                return (false, "Ed25519 signature verification failed");
-            }
+        var publicKeyBytes = await _repositoryClient.GetPublicKeyAsync();
+        if (publicKeyBytes == null || publicKeyBytes.Length != 32)
+        {
+            return (false, "Could not retrieve repository public key for signature verification");
+        }
+
+        var publicKey = new Ed25519PublicKeyParameters(publicKeyBytes, 0);
+        var verifier = new Ed25519Signer();
+        verifier.Init(false, publicKey);
+        verifier.BlockUpdate(packageBytes, 0, packageBytes.Length);
+        if (!verifier.VerifySignature(module.Signature!))
+        {
+            return (false, "Ed25519 signature verification failed");
         }
 
         return (true, null);

@@ -195,19 +195,25 @@ public class ModuleLoader : IDisposable
                 return false;
             }
 
-            // Initialize each module type
+            // Initialize each module type; an assembly none of whose types loads is unloaded
+            bool anyLoaded = false;
             foreach (Type moduleType in moduleTypes)
             {
-                // The result of each type is not checked, so this method returns true even when
-                // every type in the assembly fails to initialize or register.
-                await LoadModuleTypeAsync(moduleType, moduleName);
+                anyLoaded |= await LoadModuleTypeAsync(moduleType, moduleName);
             }
 
-            return true;
+            if (!anyLoaded)
+            {
+                loadContext.Unload();
+                _loadContexts.Remove(moduleName);
+            }
+            return anyLoaded;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error loading module from directory: {Directory}", moduleDirectory);
+            if (_loadContexts.Remove(moduleName, out AssemblyLoadContext? failedContext))
+                failedContext.Unload();
             return false;
         }
     }
@@ -251,17 +257,25 @@ public class ModuleLoader : IDisposable
                 return false;
             }
 
-            // Initialize each module type
+            // Initialize each module type; an assembly none of whose types loads is unloaded
+            bool anyLoaded = false;
             foreach (Type moduleType in moduleTypes)
             {
-                await LoadModuleTypeAsync(moduleType, assemblyName);
+                anyLoaded |= await LoadModuleTypeAsync(moduleType, assemblyName);
             }
 
-            return true;
+            if (!anyLoaded)
+            {
+                loadContext.Unload();
+                _loadContexts.Remove(assemblyName);
+            }
+            return anyLoaded;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error loading assembly: {Path}", assemblyPath);
+            if (_loadContexts.Remove(Path.GetFileNameWithoutExtension(assemblyPath), out AssemblyLoadContext? failedContext))
+                failedContext.Unload();
             return false;
         }
     }
@@ -432,8 +446,9 @@ public class ModuleLoader : IDisposable
                 return false;
             }
 
-            // Unload assembly load context if possible
-            if (metadata?.AssemblyName != null && _loadContexts.TryGetValue(metadata.AssemblyName, out AssemblyLoadContext? loadContext))
+            // Unload assembly load context if possible, once no other module of that assembly is registered
+            if (metadata?.AssemblyName != null && !_moduleRegistry.ModuleMetadata.Values.Any(m => m.AssemblyName == metadata.AssemblyName)
+                && _loadContexts.TryGetValue(metadata.AssemblyName, out AssemblyLoadContext? loadContext))
             {
                 loadContext.Unload();
                 // Removing the key lets a later scan or load treat the assembly as new.
@@ -464,8 +479,13 @@ public class ModuleLoader : IDisposable
             return false;
         }
 
-        // Get assembly path
-        string assemblyPath = Path.Combine(_moduleDirectory, $"{metadata.AssemblyName}.dll");
+        // Get assembly path: a module in its own folder, or installed there by version, reloads from
+        // that folder as at start-up; otherwise from the top level
+        string moduleDir = Path.Combine(_moduleDirectory, metadata.AssemblyName);
+        string? folder = !Directory.Exists(moduleDir) ? null
+            : File.Exists(Path.Combine(moduleDir, $"{metadata.AssemblyName}.dll")) ? moduleDir
+            : FindInstalledVersionDirectory(moduleDir, metadata.AssemblyName);
+        string assemblyPath = Path.Combine(folder ?? _moduleDirectory, $"{metadata.AssemblyName}.dll");
         // The file is checked before unloading so a missing file leaves the running module in
         // place.
         if (!File.Exists(assemblyPath))

@@ -95,9 +95,8 @@ public class ModuleUpdater
     {
         _logger.LogInformation("Updating module {ModuleId}", moduleId);
 
-        // Versions are ordered as strings here, so "1.10" sorts below "1.9" and an older install
-        // can be picked.
-        var installed = _installer.GetInstalledModules().Where(m => m.ModuleId == moduleId).OrderByDescending(m => m.Version).FirstOrDefault();
+        // Versions are ordered by their numeric parts, so "1.10" sorts above "1.9".
+        var installed = _installer.GetInstalledModules().Where(m => m.ModuleId == moduleId).OrderByDescending(m => m.Version, Comparer<string>.Create(CompareVersions)).FirstOrDefault();
         if (installed == null)
         {
             return InstallResult.Failure($"Module '{moduleId}' is not installed");

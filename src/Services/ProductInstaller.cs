@@ -85,13 +85,16 @@ namespace MelnoLia.AMS.Services
                     return result;
                 }
 
-                // Check compatibility
-                var compatibility = await _productClient.CheckCompatibilityAsync(productId, version);
-                if (!compatibility.IsCompatible)
+                // Check compatibility, unless the caller skips the check or forces the install
+                if (!options.SkipCompatibilityCheck && !options.Force)
                 {
-                    result.Success = false;
-                    result.ErrorMessage = $"Product is not compatible: {string.Join(", ", compatibility.Warnings)}";
-                    return result;
+                    var compatibility = await _productClient.CheckCompatibilityAsync(productId, version);
+                    if (!compatibility.IsCompatible)
+                    {
+                        result.Success = false;
+                        result.ErrorMessage = $"Product is not compatible: {string.Join(", ", compatibility.Warnings)}";
+                        return result;
+                    }
                 }
 
                 // Install modules in order
@@ -173,7 +176,7 @@ namespace MelnoLia.AMS.Services
             // Install new product
             var installResult = await InstallProductAsync(newProductId, null, new ProductInstallOptions
             {
-                ApplyConfigurations = true
+                ApplyConfigurations = options.ApplyConfigurations
             });
 
             return installResult;

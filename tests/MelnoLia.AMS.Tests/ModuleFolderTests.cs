@@ -65,6 +65,7 @@ public class ModuleFolderTests
             await loader.LoadAllModulesAsync();
             Assert.Equal(["Sample"], registry.Modules.Keys);
             Assert.False(await loader.LoadModuleFromAssemblyAsync(Path.Combine(modules, "NoModules.dll")));
+            Assert.False(await loader.LoadModuleFromAssemblyAsync(Path.Combine(modules, "SampleModule.dll")));
             Assert.Equal(1, registry.Count);
         }
     }
@@ -91,6 +92,12 @@ public class ModuleFolderTests
             Assert.True(await loader.ReloadModuleAsync("Sample"));
             Assert.True(await loader.UnloadModuleAsync("Sample"));
             Assert.False(registry.IsModuleRegistered("Sample"));
+
+            // A module loaded from its own folder reloads from that folder.
+            Directory.CreateDirectory(Path.Combine(modules, "SampleModule"));
+            File.Move(Path.Combine(modules, "SampleModule.dll"), Path.Combine(modules, "SampleModule", "SampleModule.dll"));
+            Assert.True(await loader.LoadModuleFromDirectoryAsync(Path.Combine(modules, "SampleModule"), "SampleModule"));
+            Assert.True(await loader.ReloadModuleAsync("Sample"));
         }
     }
 

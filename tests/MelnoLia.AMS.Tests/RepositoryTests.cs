@@ -48,6 +48,7 @@ public class RepositoryTests
     [Theory]
     [InlineData("hash", "SHA256 hash mismatch")]
     [InlineData("signature", "Ed25519 signature verification failed")]
+    [InlineData("unsigned", "Package has no Ed25519 signature")]
     public async Task Package_failing_its_checks_is_refused_and_removed(string field, string error)
     {
         await using var server = await StubServer.StartAsync();
@@ -57,6 +58,7 @@ public class RepositoryTests
         var client = new Tampered(services.GetRequiredService<RepositoryManager>().GetPrimaryClient()!, p =>
         {
             if (field == "hash") p.Sha256 = new string('0', 64);
+            else if (field == "unsigned") p.Signature = null;
             else p.Signature![0] ^= 1;
         });
         var installer = new ModuleInstaller(client, Support.HostConfig(modules), Microsoft.Extensions.Logging.Abstractions.NullLogger<ModuleInstaller>.Instance);
@@ -84,7 +86,10 @@ public class RepositoryTests
         server.AddPackage("Needy", "1.0.0", ("Base", "3.0.0"));
         server.AddPackage("Ping", "1.0.0", ("Pong", "1.0.0"));
         server.AddPackage("Pong", "1.0.0", ("Ping", "1.0.0"));
-        using var services = Services(server, Support.TempDir());
+        server.AddPackage("Dependent", "1.0.0", ("Blocked", "1.0.0"));
+        server.AddPackage("Blocked", "1.0.0");
+        var modules = Support.TempDir();
+        using var services = Services(server, modules);
         var resolver = services.CreateScope().ServiceProvider.GetRequiredService<DependencyResolver>();
 
         var app = await resolver.InstallWithDependenciesAsync("App");
@@ -94,7 +99,14 @@ public class RepositoryTests
 
         var diamond = await resolver.InstallWithDependenciesAsync("Top");
         Assert.True(diamond.IsSuccess, string.Join(";", diamond.Errors));
-        Assert.Equal(["Left", "Bottom", "Right"], diamond.InstalledDependencies.Select(d => d.Id));
+        Assert.Equal(["Bottom", "Left", "Right"], diamond.InstalledDependencies.Select(d => d.Id));
+
+        // A file where Blocked's folder goes makes its install fail, and Dependent is not installed.
+        Directory.CreateDirectory(Path.Combine(modules, "Blocked"));
+        File.WriteAllText(Path.Combine(modules, "Blocked", "1.0.0"), "");
+        var dependent = await resolver.InstallWithDependenciesAsync("Dependent");
+        Assert.False(dependent.IsSuccess);
+        Assert.False(Directory.Exists(Path.Combine(modules, "Dependent")));
 
         var needy = await resolver.InstallWithDependenciesAsync("Needy");
         Assert.False(needy.IsSuccess);
@@ -120,6 +132,11 @@ public class RepositoryTests
         Assert.Equal("1.10.0", Assert.Single(await updater.CheckForUpdatesAsync()).LatestVersion);
         Assert.True((await updater.UpdateModuleAsync("SampleModule")).IsSuccess);
         Assert.True(Directory.Exists(Path.Combine(modules, "SampleModule", "1.10.0")));
+
+        // With 1.9.0 installed beside 1.10.0, the newest installed is 1.10.0 and nothing is updated.
+        server.AddPackage("SampleModule", "1.9.0");
+        await services.GetRequiredService<ModuleInstaller>().InstallModuleAsync("SampleModule", "1.9.0");
+        Assert.Equal("No update available", (await updater.UpdateModuleAsync("SampleModule")).ErrorMessage);
     }
 
     [Fact]

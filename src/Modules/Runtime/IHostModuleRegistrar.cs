@@ -17,4 +17,6 @@ public interface IHostModuleRegistrar
     /// registration.
     /// </summary>
     bool IsRegistered(string moduleId);
+    /// <summary>Removes a module registered under the name; returns whether one was removed.</summary>
+    Task<bool> UnregisterAsync(string moduleName);
 }

@@ -19,7 +19,7 @@ public sealed class ModuleRegistryRegistrar : IHostModuleRegistrar
     }
 
     /// <summary>
-    /// Returns the registry's result unchanged; the loader ignores it.
+    /// Returns the registry's result unchanged; the loader refuses the load when it is false.
     /// </summary>
     public bool Register(IAppModule module, ModuleMetadata metadata)
         => _registry.RegisterModule(module, metadata);
@@ -28,4 +28,6 @@ public sealed class ModuleRegistryRegistrar : IHostModuleRegistrar
     /// Lets the loader detect a module already present in the host when its own cache has no entry.
     /// </summary>
     public bool IsRegistered(string moduleId) => _registry.IsModuleRegistered(moduleId);
+
+    public Task<bool> UnregisterAsync(string moduleName) => _registry.UnregisterModuleAsync(moduleName);
 }

@@ -33,7 +33,7 @@ public sealed class RuntimeModuleLoader : IRuntimeModuleLoader
     /// <summary>
     /// Module ids are compared case-insensitively, so "Foo" and "foo" count as the same module.
     /// </summary>
-    private readonly ConcurrentDictionary<string, (string Version, AssemblyLoadContext Alc)> _loaded = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, (string Version, AssemblyLoadContext Alc, string Name)> _loaded = new(StringComparer.OrdinalIgnoreCase);
 
     public RuntimeModuleLoader(
         IHostModuleRegistrar registrar,
@@ -118,7 +118,7 @@ public sealed class RuntimeModuleLoader : IRuntimeModuleLoader
         }
 
         // 5. Load into an isolated AssemblyLoadContext.
-        AssemblyLoadContext alc;
+        AssemblyLoadContext? alc = null;
         Assembly asm;
         try
         {
@@ -128,6 +128,7 @@ public sealed class RuntimeModuleLoader : IRuntimeModuleLoader
         }
         catch (Exception ex)
         {
+            alc?.Unload();
             _logger.LogError(ex, "Failed to load assembly {Dll} for {ModuleId}", entryDll, package.ModuleId);
             return new RuntimeLoadResult(false, null, $"assembly load failed: {ex.Message}");
         }
@@ -190,10 +191,15 @@ public sealed class RuntimeModuleLoader : IRuntimeModuleLoader
             var moduleContext = BuildModuleContext(metadata, moduleServices, moduleProvider);
             await module.InitializeAsync(moduleContext).ConfigureAwait(false);
 
-            _registrar.Register(module, metadata);
             // The module is cached only after InitializeAsync and registration both finish; a
             // failure in either leaves no cache entry.
-            _loaded[package.ModuleId] = (package.Version, alc);
+            if (!_registrar.Register(module, metadata))
+            {
+                alc.Unload();
+                moduleProvider.Dispose();
+                return new RuntimeLoadResult(false, null, $"registration refused: module {module.Name} is already registered");
+            }
+            _loaded[package.ModuleId] = (package.Version, alc, module.Name);
 
             _logger.LogInformation(
                 "Loaded and registered module {Name} v{Version} from {ModuleId}",
@@ -210,9 +216,11 @@ public sealed class RuntimeModuleLoader : IRuntimeModuleLoader
 
     }
 
-    public Task<bool> UnloadAsync(string moduleId, CancellationToken ct)
+    public async Task<bool> UnloadAsync(string moduleId, CancellationToken ct)
     {
-        if (!_loaded.TryGetValue(moduleId, out var entry)) return Task.FromResult(false);
+        if (!_loaded.TryGetValue(moduleId, out var entry)) return false;
+        // The host lets go of the module first, so loading the id again loads it anew.
+        await _registrar.UnregisterAsync(entry.Name);
         // Best-effort unload — if other code still references the assembly the GC
         // will collect later; we never block the host.
         try { entry.Alc.Unload(); }
@@ -221,7 +229,7 @@ public sealed class RuntimeModuleLoader : IRuntimeModuleLoader
         // afterwards.
         _loaded.TryRemove(moduleId, out _);
         _logger.LogInformation("Unloaded runtime module {ModuleId}", moduleId);
-        return Task.FromResult(true);
+        return true;
     }
 
     private static void ExtractNupkg(byte[] bytes, string destDir)
