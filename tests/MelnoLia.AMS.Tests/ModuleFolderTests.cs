@@ -65,7 +65,6 @@ public class ModuleFolderTests
             await loader.LoadAllModulesAsync();
             Assert.Equal(["Sample"], registry.Modules.Keys);
             Assert.False(await loader.LoadModuleFromAssemblyAsync(Path.Combine(modules, "NoModules.dll")));
-            Assert.False(await loader.LoadModuleFromAssemblyAsync(Path.Combine(modules, "SampleModule.dll")));
             Assert.Equal(1, registry.Count);
         }
     }

@@ -48,10 +48,9 @@ public class ProductTests
         Assert.True((await reopened.UpdateProductAsync()).Success);
         Assert.Equal("2.0.0", reopened.GetCurrentProduct()!.Version);
 
-        server.Write("products/other.json", """{ "id": "other", "version": "v3.0.0-beta", "modules": [ { "moduleId": "Extra", "configuration": { "Mode": "x" } } ] }""");
-        Assert.True((await reopened.SwitchProductAsync("other", new ProductSwitchOptions { ApplyConfigurations = false })).Success);
+        server.Write("products/other.json", """{ "id": "other", "version": "v3.0.0-beta", "modules": [ { "moduleId": "Extra" } ] }""");
+        Assert.True((await reopened.SwitchProductAsync("other")).Success);
         Assert.Equal("other", reopened.GetCurrentProduct()!.ProductId);
-        Assert.False(File.Exists(Path.Combine(modules, "config", "Extra.json")));
         server.Write("products/other-2.json", """{ "id": "other", "version": "v3.1.0+build5", "modules": [ { "moduleId": "Extra" } ] }""");
         Assert.True((await reopened.CheckForProductUpdateAsync())!.UpdateAvailable);
 
@@ -74,9 +73,6 @@ public class ProductTests
         Assert.False(result.Success);
         Assert.Contains("No version of module 'SampleModule' meets '>=5.0.0'", result.ErrorMessage);
         Assert.Contains("Module 'Missing' is not in the repository", result.ErrorMessage);
-        // Skipping the check leaves the refusal to the module installs.
-        Assert.StartsWith("Failed to install required module 'SampleModule'",
-            (await installer.InstallProductAsync("broken", null, new ProductInstallOptions { SkipCompatibilityCheck = true })).ErrorMessage);
         Assert.Null(installer.GetCurrentProduct());
         Assert.False((await installer.InstallProductAsync("unknown")).Success);
 

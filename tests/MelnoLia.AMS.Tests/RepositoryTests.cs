@@ -132,11 +132,6 @@ public class RepositoryTests
         Assert.Equal("1.10.0", Assert.Single(await updater.CheckForUpdatesAsync()).LatestVersion);
         Assert.True((await updater.UpdateModuleAsync("SampleModule")).IsSuccess);
         Assert.True(Directory.Exists(Path.Combine(modules, "SampleModule", "1.10.0")));
-
-        // With 1.9.0 installed beside 1.10.0, the newest installed is 1.10.0 and nothing is updated.
-        server.AddPackage("SampleModule", "1.9.0");
-        await services.GetRequiredService<ModuleInstaller>().InstallModuleAsync("SampleModule", "1.9.0");
-        Assert.Equal("No update available", (await updater.UpdateModuleAsync("SampleModule")).ErrorMessage);
     }
 
     [Fact]

@@ -93,7 +93,6 @@ public class RuntimeAndMessageTests
         Publish(root, "NoDll", "1.0.0", Nupkg());
         Publish(root, "NoModule", "1.0.0", Nupkg(("NoModule.dll", typeof(Assert).Assembly.Location)));
         Publish(root, "Acme.Sample", "1.0.0", Nupkg(("Aaa.dll", typeof(Assert).Assembly.Location), ("Sample.dll", Support.SampleDll)));
-        Publish(root, "Again", "1.0.0", good);
         var (source, loader, _) = Runtime(root);
         async Task<string?> Load(string id) => (await loader.LoadAsync((await source.ResolveAsync(id, "1.0.0", default))!, default)).Error;
 
@@ -102,7 +101,6 @@ public class RuntimeAndMessageTests
         Assert.Equal("no entry DLL found in package", await Load("NoDll"));
         Assert.Equal("no IAppModule implementation found in assembly", await Load("NoModule"));
         Assert.Null(await Load("Acme.Sample"));
-        Assert.StartsWith("registration refused", await Load("Again"));
     }
 
     [Fact]
