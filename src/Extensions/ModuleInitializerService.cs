@@ -78,6 +78,12 @@ internal class ModuleInitializerService : BackgroundService
                     var services = new ServiceCollection();
                     services.AddSingleton(loggerFactory);
                     services.AddSingleton(configuration);
+
+                    // Use timeout for initialization
+                    using var initCts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+                    // The timeout token is linked to shutdown, so either the configured timeout or
+                    // host shutdown cancels it; the module gets it, and the wait ends with it.
+                    initCts.CancelAfter(_options.InitializationTimeout);
                     
                     var context = new ModuleContext(
                         scope.ServiceProvider,
@@ -87,15 +93,9 @@ internal class ModuleInitializerService : BackgroundService
                         Path.Combine(AppContext.BaseDirectory, "modules", "data", module.Name),
                         services,
                         false,
-                        stoppingToken);
+                        initCts.Token);
 
-                    // Use timeout for initialization
-                    using var initCts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
-                    // The timeout token is linked to shutdown, so either the configured timeout or
-                    // host shutdown cancels it.
-                    initCts.CancelAfter(_options.InitializationTimeout);
-                    
-                    await module.InitializeAsync(context);
+                    await module.InitializeAsync(context).WaitAsync(initCts.Token);
                     // Registration happens only after InitializeAsync completes, so a module that
                     // throws is never listed.
                     moduleRegistry.RegisterModule(module, metadata);

@@ -59,6 +59,12 @@ public static class WebApplicationExtensions
                     var services = new ServiceCollection();
                     services.AddSingleton(loggerFactory);
                     services.AddSingleton(configuration);
+
+                    // Use timeout for initialization
+                    using var initCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                    // The timeout token is linked to the caller's token, so either the timeout or
+                    // caller cancellation cancels it; the module gets it, and the wait ends with it.
+                    initCts.CancelAfter(amsOptions.InitializationTimeout);
                     
                     var context = new ModuleContext(
                         scope.ServiceProvider,
@@ -68,15 +74,9 @@ public static class WebApplicationExtensions
                         Path.Combine(AppContext.BaseDirectory, "modules", "data", module.Name),
                         services,
                         false,
-                        cancellationToken);
+                        initCts.Token);
 
-                    // Use timeout for initialization
-                    using var initCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-                    // The timeout token is linked to the caller's token, so either the timeout or
-                    // caller cancellation cancels it.
-                    initCts.CancelAfter(amsOptions.InitializationTimeout);
-
-                    await module.InitializeAsync(context);
+                    await module.InitializeAsync(context).WaitAsync(initCts.Token);
                     // A module is registered before endpoint mapping, so it stays registered even
                     // if MapEndpoints throws.
                     moduleRegistry.RegisterModule(module, metadata);

@@ -1,4 +1,6 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Options;
 using System.Collections.Concurrent;
 using MelnoLia.AMS.Data;
@@ -16,10 +18,12 @@ public class TenantDatabaseMiddleware
     private readonly ILogger<TenantDatabaseMiddleware> _logger;
     /// <summary>
     /// Static, so the cache is shared by every request and every tenant for the life of the
-    /// process. A false value is cached as well, so a failed database is not retried until
-    /// ClearCache runs.
+    /// process. Only initialized databases are cached, so a failed one is tried again on the next
+    /// request.
     /// </summary>
     private static readonly ConcurrentDictionary<int, bool> _initializedDatabases = new();
+    /// <summary>One initialization at a time, so two first requests do not both create a database.</summary>
+    private static readonly SemaphoreSlim _initializationLock = new(1, 1);
 
     public TenantDatabaseMiddleware(
         RequestDelegate next,
@@ -60,11 +64,22 @@ public class TenantDatabaseMiddleware
                 // Track initialization by connection string hash
                 var connectionHash = domainContext.ConnectionString.GetHashCode();
 
-                // The check and the later write are not atomic. Two concurrent first requests for
-                // the same connection can both run initialization.
+                // The check is repeated under the lock, so a request that waited for another's
+                // initialization does not run it again.
                 if (!_initializedDatabases.ContainsKey(connectionHash))
                 {
-                    await InitializeDatabaseAsync(context.RequestServices, domainContext, connectionHash);
+                    await _initializationLock.WaitAsync();
+                    try
+                    {
+                        if (_initializedDatabases.ContainsKey(connectionHash))
+                            domainContext.DatabaseStatus.IsAccessible = true;
+                        else
+                            await InitializeDatabaseAsync(context.RequestServices, domainContext, connectionHash);
+                    }
+                    finally
+                    {
+                        _initializationLock.Release();
+                    }
                 }
                 else
                 {
@@ -113,23 +128,23 @@ public class TenantDatabaseMiddleware
             if (!tablesExist)
             {
                 _logger.LogWarning(
-                    "Core tables missing in tenant database for domain {DomainId}. Recreating...",
+                    "Core tables missing in tenant database for domain {DomainId}. Creating them...",
                     domainContext.DomainId);
 
-                // Deleting and recreating the database discards all of the tenant's existing data.
-                await dbContext.Database.EnsureDeletedAsync();
-                await dbContext.Database.EnsureCreatedAsync();
+                // The tables are created in the existing database: a failed check may be a passing
+                // connection fault, and the tenant's data stays.
+                await dbContext.Database.GetService<IRelationalDatabaseCreator>().CreateTablesAsync();
 
-                // Verify again after recreation
+                // Verify again after creation
                 tablesExist = await VerifyTablesExistAsync(dbContext, domainContext);
                 if (!tablesExist)
                 {
                     throw new InvalidOperationException(
-                        "Failed to create tenant database tables after recreation attempt.");
+                        "Failed to create tenant database tables.");
                 }
 
                 _logger.LogInformation(
-                    "Tenant database recreated successfully for domain {DomainId}",
+                    "Tenant database tables created for domain {DomainId}",
                     domainContext.DomainId);
             }
 
@@ -148,9 +163,7 @@ public class TenantDatabaseMiddleware
                 "Failed to initialize tenant database for domain {DomainId}",
                 domainContext.DomainId);
 
-            // Caching false makes later requests report the database as inaccessible without
-            // retrying. Those later requests also leave ErrorMessage unset.
-            _initializedDatabases[connectionHash] = false;
+            // Nothing is cached, so the next request tries again.
             domainContext.DatabaseStatus.IsAccessible = false;
             domainContext.DatabaseStatus.ErrorMessage = ex.Message;
         }

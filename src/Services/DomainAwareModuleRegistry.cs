@@ -119,13 +119,14 @@ public class DomainAwareModuleRegistry : IDomainAwareModuleRegistry
             return _domainContext.EnabledModuleIds.Contains(moduleName);
         }
 
-        var domainEnabledModules = _domainService.GetEnabledModulesForDomain(_domainContext.DomainId).ToList();
+        // The same list as GetEnabledModules: the context's own, else the domain service's.
+        var domainEnabledModules = GetDomainEnabledModuleIds().ToList();
         
         // Same empty-assignment rule as GetEnabledModules.
         if (!domainEnabledModules.Any())
             return true;
 
-        return _domainService.IsModuleEnabledForDomain(_domainContext.DomainId, moduleName);
+        return domainEnabledModules.Contains(moduleName);
     }
 
     public ModuleMetadata? GetModuleMetadata(string moduleName)

@@ -342,12 +342,8 @@ public class DomainService : IDomainService
         await _refreshLock.WaitAsync();
         try
         {
-            // Everything is cleared before loading; readers running without the lock may briefly
-            // see an empty cache.
-            _domainsByHostname.Clear();
-            _domainsById.Clear();
-            _domainModules.Clear();
-            _defaultDomain = null;
+            // Nothing is cleared before loading, so readers running without the lock never see an
+            // empty cache; the load drops the domains the API no longer lists.
             _cacheExpiry = DateTime.MinValue;
 
             await LoadDomainsFromApiAsync();
@@ -406,12 +402,21 @@ public class DomainService : IDomainService
                 return;
             }
 
-            // Entries are added on top of whatever is already cached; a later entry with the same
-            // hostname or Id overwrites an earlier one.
+            // A later entry with the same hostname or Id overwrites an earlier one; entries the API
+            // no longer lists, by Id or by hostname, are dropped afterwards.
             foreach (var domain in domains)
             {
                 UpdateCache(domain);
             }
+            foreach (var id in _domainsById.Keys.Except(domains.Select(d => d.Id)))
+            {
+                _domainsById.TryRemove(id, out _);
+                _domainModules.TryRemove(id, out _);
+            }
+            foreach (var hostname in _domainsByHostname.Keys.Except(domains.Select(d => d.Hostname), StringComparer.OrdinalIgnoreCase))
+                _domainsByHostname.TryRemove(hostname, out _);
+            if (_defaultDomain != null && !domains.Contains(_defaultDomain))
+                _defaultDomain = null;
             // Expiry is only set after every entry is cached, so a failure mid-way leaves the
             // cache stale and the fallback sets it instead.
             _cacheExpiry = DateTime.UtcNow.Add(_cacheDuration);
@@ -436,7 +441,8 @@ public class DomainService : IDomainService
             {
                 var domain = new DomainInfo
                 {
-                    Id = Guid.NewGuid().ToString(),
+                    // A domain configured again keeps the Id it was cached under.
+                    Id = _domainsByHostname.TryGetValue(cd.Hostname, out var cached) ? cached.Id : Guid.NewGuid().ToString(),
                     Hostname = cd.Hostname,
                     DisplayName = cd.DisplayName ?? cd.Hostname,
                     IsActive = true,

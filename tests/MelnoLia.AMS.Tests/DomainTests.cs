@@ -147,7 +147,7 @@ public class DomainTests
     public async Task Domain_service_manages_domains_through_the_api()
     {
         await using var server = await DomainServer();
-        var (services, domains) = await Domains(server);
+        var (services, domains) = await Domains(server, ("MelnoLia:Domains:CacheDurationMinutes", "0"));
         using var _s = services;
 
         Assert.Null(await domains.ResolveDomainAsync("closed.test"));
@@ -164,6 +164,9 @@ public class DomainTests
         Assert.Equal(blog.Id, (await domains.GetDefaultDomainAsync())!.Id);
         await domains.DeleteDomainAsync(blog.Id);
         Assert.DoesNotContain(await domains.GetAllDomainsAsync(), d => d.Id == blog.Id);
+        // A domain deleted through another instance leaves the cache at its next load.
+        await new HttpClient().DeleteAsync($"{server.Url}/api/domains/t2");
+        Assert.DoesNotContain(await domains.GetAllDomainsAsync(), d => d.Id == "t2");
         Assert.False(await domains.SetDomainActiveAsync("nope", true));
 
         var file = Path.Combine(Support.TempDir(), "probe.db");
@@ -178,11 +181,14 @@ public class DomainTests
         using var services = Support.Services(Support.HostConfig(Support.TempDir(), "http://127.0.0.1:9",
             ("MelnoLia:Domains:Configured:0:Hostname", "local.test"),
             ("MelnoLia:Domains:Configured:0:Modules:0", "Sample"),
-            ("MelnoLia:Domains:Default:ConnectionString", "Data Source=fallback.db")));
+            ("MelnoLia:Domains:Default:ConnectionString", "Data Source=fallback.db"),
+            ("MelnoLia:Domains:CacheDurationMinutes", "0")));
         var domains = services.GetRequiredService<IDomainService>();
         await domains.RefreshCacheAsync();
 
         Assert.Equal(["Sample"], (await domains.ResolveDomainAsync("local.test"))!.EnabledModuleIds);
+        // Each load of the configuration keeps one entry a domain.
+        Assert.Equal((await domains.GetAllDomainsAsync()).Count(), (await domains.GetAllDomainsAsync()).Count());
         Assert.Equal("Data Source=fallback.db", (await domains.GetDefaultDomainAsync())!.ConnectionString);
     }
 
@@ -202,6 +208,11 @@ public class DomainTests
         Assert.Equal(["Other", "Sample", "Settings"], Visible(new DomainContext()));
         var tenant = await Resolve(services, "shop.test");
         Assert.Equal(["Sample", "Settings"], Visible(tenant));
+        // Name lookups follow the list the listing uses: the context's own, when it has one.
+        var narrowed = await Resolve(services, "shop.test");
+        narrowed.EnabledModuleIds = ["Other"];
+        Assert.True(new DomainAwareModuleRegistry(registry, narrowed, domains, []).IsModuleEnabled("Other"));
+        Assert.False(new DomainAwareModuleRegistry(registry, narrowed, domains, []).IsModuleEnabled("Sample"));
         Assert.Empty(Visible(new DomainContext { IsMultiDomainMode = true, IsPlatformAdminMode = true, EnabledModuleIds = ["Sample"] }));
 
         // A host that synchronizes after loading its configuration brings the global module
@@ -227,6 +238,14 @@ public class DomainTests
         Assert.True(domain.DatabaseStatus.IsConfigured);
         Assert.False(domain.DatabaseStatus.IsAccessible);
         Assert.NotNull(domain.DatabaseStatus.ErrorMessage);
+
+        // The failure is not kept: once the folder can be made, the next request creates the database.
+        File.Delete(blocker);
+        var retry = services.CreateScope().ServiceProvider;
+        retry.GetRequiredService<DomainContext>().DefaultConnectionString = domain.DefaultConnectionString;
+        await new TenantDatabaseMiddleware(_ => Task.CompletedTask, NullLogger<TenantDatabaseMiddleware>.Instance)
+            .InvokeAsync(new DefaultHttpContext { RequestServices = retry });
+        Assert.True(retry.GetRequiredService<DomainContext>().DatabaseStatus.IsAccessible);
     }
 
     [Fact]

@@ -51,6 +51,38 @@ public class StartTests
         Assert.Contains("<h1>Sample admin</h1>", await client.GetStringAsync("/sample/admin"));
     }
 
+    /// <summary>A module whose initialization ends only when its token is cancelled.</summary>
+    private sealed class HangingModule : AppModuleBase
+    {
+        public override string Name { get; set; } = "Hanging";
+        public override Version Version => new(1, 0, 0);
+        public override string Icon { get; set; } = "";
+        public override List<ModuleEndPoint> EndPoints { get; } = [];
+        protected override Task OnInitializeAsync(ModuleContext context) => Task.Delay(Timeout.Infinite, context.CancellationToken);
+    }
+
+    [Fact]
+    public async Task Module_initialization_gives_up_on_a_module_at_the_configured_timeout()
+    {
+        var factory = Host(Support.TempDir(), s => s.AddModule<HangingModule>(), ("AMS:InitializationTimeout", "00:00:01"));
+        var client = await Task.Run(factory.CreateClient).WaitAsync(TimeSpan.FromSeconds(60));
+        await using (factory)
+        {
+            Assert.Equal("pong", await client.GetStringAsync("/api/sample/ping"));
+            Assert.False(factory.Services.GetRequiredService<ModuleRegistry>().IsModuleRegistered("Hanging"));
+        }
+
+        // The background initializer goes on to the next module too.
+        var config = Support.HostConfig(Support.TempDir(), null, ("AMS:InitializationTimeout", "00:00:01"));
+        using var services = new ServiceCollection().AddSingleton(config).AddLogging().AddMelnoLiaAMS(config)
+            .AddModule<HangingModule>().AddModule<SampleModule.SampleModule>().BuildServiceProvider();
+        var initializer = services.GetServices<Microsoft.Extensions.Hosting.IHostedService>().OfType<Microsoft.Extensions.Hosting.BackgroundService>()
+            .Single(s => s.GetType().Name == "ModuleInitializerService");
+        await initializer.StartAsync(default);
+        await initializer.ExecuteTask!.WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.True(services.GetRequiredService<ModuleRegistry>().IsModuleRegistered("Sample"));
+    }
+
     [Fact]
     public void ModuleMenu_shows_admin_groups_only_to_admins()
     {
