@@ -236,9 +236,9 @@ namespace MelnoLia.AMS.Components
     }
     private bool IsGroupActive(List<ModuleEndPoint> endpoints)
     {
-        // The path is made to start with "/" so it can be compared with endpoint paths. An empty
-        // relative path means the site root.
-        var currentPath = NavigationManager.ToBaseRelativePath(NavigationManager.Uri);
+        // The path, without its query or fragment, is made to start with "/" so it can be compared
+        // with endpoint paths. An empty relative path means the site root.
+        var currentPath = NavigationManager.ToBaseRelativePath(NavigationManager.Uri).Split('?', '#')[0];
         if (string.IsNullOrEmpty(currentPath)) currentPath = "/";
         else if (!currentPath.StartsWith("/")) currentPath = "/" + currentPath;
         // A match is either the exact path or a child path. For example, "/sales" matches

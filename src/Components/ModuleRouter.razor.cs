@@ -120,15 +120,14 @@ namespace MelnoLia.AMS.Components
 
     private void OnModulesChanged(object? sender, ModuleEventArgs e)
     {
-        RefreshAssemblies();
-        // Events may come from a non-render thread, so the re-render goes through InvokeAsync.
-        InvokeAsync(StateHasChanged);
+        // Events may come from a non-render thread, so the list is rebuilt and the re-render done
+        // through InvokeAsync, where no render reads the list meanwhile.
+        InvokeAsync(() => { RefreshAssemblies(); StateHasChanged(); });
     }
 
     private void OnAssembliesChanged(object? sender, EventArgs e)
     {
-        RefreshAssemblies();
-        InvokeAsync(StateHasChanged);
+        InvokeAsync(() => { RefreshAssemblies(); StateHasChanged(); });
     }
 
     /// <summary>

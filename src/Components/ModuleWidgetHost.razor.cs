@@ -23,6 +23,7 @@ public class ModuleWidgetHost : ComponentBase, IDisposable
     private string? _errorMessage;
     private int _consecutiveErrors;
     private bool _renderErrorLogged;
+    private bool _disposed;
     private RenderFragment? WidgetContent { get; set; }
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
@@ -50,6 +51,9 @@ public class ModuleWidgetHost : ComponentBase, IDisposable
             __builder.CloseElement();
             if (Widget.RefreshInterval > 0)
             {
+                // The refresh click stops here, so it does not also collapse the widget through the header.
+                __builder.OpenElement(94, "span");
+                global::Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder, 95, "onclick", true);
                 __builder.OpenComponent<Radzen.Blazor.RadzenButton>(11);
                 __builder.AddComponentParameter(12, "Icon", "refresh");
                 __builder.AddComponentParameter(13, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Radzen.ButtonSize.ExtraSmall));
@@ -57,6 +61,7 @@ public class ModuleWidgetHost : ComponentBase, IDisposable
                 __builder.AddComponentParameter(15, "ButtonStyle", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Radzen.ButtonStyle.Light));
                 __builder.AddComponentParameter(16, "Class", "widget-refresh-btn");
                 __builder.CloseComponent();
+                __builder.CloseElement();
             }
 
             __builder.OpenComponent<Radzen.Blazor.RadzenButton>(17);
@@ -308,6 +313,7 @@ _errorBoundary = (ErrorBoundary)__value;
         _errorMessage = null;
         // The flag is cleared here so that a render failure after this reload is counted again. It
         // is set once per load cycle, not once per component lifetime.
+        var lastRenderFailed = _renderErrorLogged;
         _renderErrorLogged = false;
 
         try
@@ -319,10 +325,14 @@ _errorBoundary = (ErrorBoundary)__value;
             // those failures via the per-render ErrorBoundary wrapping WidgetContent.
             await Task.Delay(10);
 
-            // A successful load fully closes the breaker. The order matters:
+            // A successful load fully closes the breaker, unless the last load's content failed
+            // to render; then only a clean render closes it. The order matters:
             // RestoreNormalRefreshInterval only rebuilds the timer when the count is already zero.
-            _consecutiveErrors = 0;
-            RestoreNormalRefreshInterval();
+            if (!lastRenderFailed)
+            {
+                _consecutiveErrors = 0;
+                RestoreNormalRefreshInterval();
+            }
         }
         catch (Exception ex)
         {
@@ -349,10 +359,10 @@ _errorBoundary = (ErrorBoundary)__value;
     private void SetupAutoRefresh()
     {
         // Any existing timer, normal or backed off, is dropped first. That makes this method safe
-        // to call again on restore.
+        // to call again on restore. A disposed host gets no new timer.
         _refreshTimer?.Dispose();
 
-        if (Widget != null && Widget.RefreshInterval > 0 && CanRender)
+        if (Widget != null && Widget.RefreshInterval > 0 && CanRender && !_disposed)
         {
             // The timer callback runs on a thread-pool thread. InvokeAsync moves the refresh onto
             // the component's dispatcher so that state changes and StateHasChanged stay on the
@@ -420,7 +430,7 @@ _errorBoundary = (ErrorBoundary)__value;
     {
         // Backoff starts only at the second consecutive error. A single failure keeps the normal
         // interval, and widgets without auto-refresh never get a timer here.
-        if (Widget == null || Widget.RefreshInterval <= 0 || _consecutiveErrors < 2)
+        if (Widget == null || Widget.RefreshInterval <= 0 || _consecutiveErrors < 2 || _disposed)
         {
             return;
         }
@@ -430,9 +440,10 @@ _errorBoundary = (ErrorBoundary)__value;
         // RefreshWidget.
         _refreshTimer?.Dispose();
         // Worked example: with a 30 s interval, 2 errors give 30 × 2 = 60 s, 3 give 120 s, 4 give
-        // 240 s, and 5 or more are held at 300 s. The cap is applied before the cast to int, so
+        // 240 s, and 5 or more are held at 300 s; an interval already above 300 s is the cap
+        // itself, so backoff never shortens it. The cap is applied before the cast to int, so
         // large error counts cannot overflow.
-        int newInterval = (int)Math.Min(Widget.RefreshInterval * Math.Pow(2, _consecutiveErrors - 1), 300);
+        int newInterval = (int)Math.Min(Widget.RefreshInterval * Math.Pow(2, _consecutiveErrors - 1), Math.Max(300, Widget.RefreshInterval));
         _refreshTimer = new System.Threading.Timer(async _ =>
         {
             await InvokeAsync(async () => { await RefreshWidget(); });
@@ -516,6 +527,7 @@ _errorBoundary = (ErrorBoundary)__value;
     /// </summary>
     public void Dispose()
     {
+        _disposed = true;
         _refreshTimer?.Dispose();
     }
 }

@@ -43,13 +43,10 @@ public class DesktopGadgetLayer : ComponentBase, IDisposable
         // The frame reference exists only after a render has captured it, so a pointerdown before
         // that starts no drag.
         if (!_frames.TryGetValue(g.Id, out var frame)) return;
-        // One handle per gadget is reused across drags, but each drag wraps it in a fresh
-        // DotNetObjectReference.
-        if (!_handles.TryGetValue(g.Id, out var handle))
-        {
-            handle = new GadgetDragHandle(g, MoveGadgetAsync);
-            _handles[g.Id] = handle;
-        }
+        // Each drag gets a fresh handle on the gadget now shown under this Id, since the host may
+        // have handed over new gadget objects, and wraps it in a fresh DotNetObjectReference.
+        var handle = new GadgetDragHandle(g, MoveGadgetAsync);
+        _handles[g.Id] = handle;
         await JS.InvokeVoidAsync("ssDesktop.beginDrag", frame, DotNetObjectReference.Create(handle));
     }
 

@@ -115,8 +115,9 @@ public class ModuleWidget
                 continue;
             }
 
-            // A string array is reduced to its first element, or the empty string.
-            if (value is string[] strArr) value = strArr.Length > 0 ? strArr[0] : string.Empty;
+            // A string array is reduced to its first element, or the empty string, unless the
+            // parameter takes the array itself.
+            if (value is string[] strArr && !targetType.IsInstanceOfType(value)) value = strArr.Length > 0 ? strArr[0] : string.Empty;
 
             if (targetType.IsInstanceOfType(value))
             {

@@ -39,8 +39,12 @@ public class DashboardTests
     public void Shell_shows_the_allowed_widgets_and_saves_the_layout_after_a_removal()
     {
         using var ctx = Context("Editor", gridStack: true);
+        // The layout store answers after the first render, as the browser's storage does.
+        var stored = ctx.JSInterop.Setup<string?>("localStorage.getItem", $"{LocalStorageDashboardLayoutStore.KeyPrefix}:ann:default");
         var shell = ctx.Render<DashboardShell>();
+        stored.SetResult(null);
         shell.WaitForElement(".grid-stack");
+        shell.WaitForAssertion(() => ctx.JSInterop.VerifyInvoke("MelnoLiaDashboard.init"));
         shell.WaitForAssertion(() => Assert.Equal(["Orders", "Sales", "Activity", "Broken"], Titles(shell)));
 
         shell.FindAll("button").First(b => b.TextContent.Contains("Customise")).Click();
@@ -79,6 +83,14 @@ public class DashboardTests
         Assert.Equal(12.5, gauge.Value);
         Assert.Equal("Disk", gauge.Label);
         Assert.Equal(100, gauge.Max);
+
+        var tagged = new ModuleWidget { ComponentType = typeof(Tagged), Parameters = new() { ["Tags"] = new[] { "a", "b" } } };
+        Assert.Equal(["a", "b"], ctx.Render(tagged.CreateRenderFragment()).FindComponent<Tagged>().Instance.Tags);
+    }
+
+    private sealed class Tagged : Microsoft.AspNetCore.Components.ComponentBase
+    {
+        [Microsoft.AspNetCore.Components.Parameter] public string[]? Tags { get; set; }
     }
 
     [Theory]
@@ -101,6 +113,29 @@ public class DashboardTests
         using var ctx = Context("Editor");
         var host = ctx.Render<ModuleWidgetHost>(p => p.Add(h => h.Widget, new SampleModule.SampleModule().Widgets[1]));
         Assert.Contains("You don't have permission to view this widget", host.Markup);
+    }
+
+    [Fact]
+    public void Widget_host_refresh_keeps_the_widget_open_and_backs_off_a_widget_that_keeps_failing()
+    {
+        using var ctx = Context("Admin");
+        var widget = new SampleModule.SampleModule().Widgets[4];
+        widget.RefreshInterval = 60;
+        var log = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(log);
+        try
+        {
+            var host = ctx.Render<ModuleWidgetHost>(p => p.Add(h => h.Widget, widget));
+            host.WaitForAssertion(() => Assert.Contains("Widget render error 'Broken'", log.ToString()));
+            host.Find(".widget-refresh-btn").Click();
+            host.WaitForAssertion(() => Assert.Contains("Widget 'Broken' backoff: 120s (errors: 2)", log.ToString()));
+            Assert.NotEmpty(host.FindAll(".widget-content"));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
     }
 
     [Fact]

@@ -42,16 +42,26 @@ public class DesktopShellTests
         var changes = 0;
         var layer = ctx.Render<DesktopGadgetLayer>(p => p.Add(l => l.Gadgets, gadgets).Add(l => l.OnChanged, () => changes++));
         layer.WaitForAssertion(() => Assert.Contains("Orders today", layer.Markup));
-        await layer.Find(".ss-gadget-bar").PointerDownAsync(new());
-        var handle = ctx.JSInterop.Invocations["ssDesktop.beginDrag"].Last().Arguments[1]!;
-        await layer.InvokeAsync(() => (Task)handle.GetType().GetProperty("Value")!.GetValue(handle)!.GetType()
-            .GetMethod("OnDragEnd")!.Invoke(handle.GetType().GetProperty("Value")!.GetValue(handle), [120.0, 30.0])!);
+        async Task DragGadget(double x, double y)
+        {
+            await layer.Find(".ss-gadget-bar").PointerDownAsync(new());
+            var handle = ctx.JSInterop.Invocations["ssDesktop.beginDrag"].Last().Arguments[1]!;
+            await layer.InvokeAsync(() => (Task)handle.GetType().GetProperty("Value")!.GetValue(handle)!.GetType()
+                .GetMethod("OnDragEnd")!.Invoke(handle.GetType().GetProperty("Value")!.GetValue(handle), [x, y])!);
+        }
+        await DragGadget(120, 30);
         Assert.Equal((120, 30), (gadgets[0].X, gadgets[0].Y));
+        // The host hands over fresh gadgets of the same Id; a drag moves the one now shown.
+        var fresh = new List<DesktopGadget> { new() { Id = gadgets[0].Id, WidgetId = "sample-stat" } };
+        layer.Render(p => p.Add(l => l.Gadgets, fresh));
+        await DragGadget(200, 10);
+        Assert.Equal((200, 10), (fresh[0].X, fresh[0].Y));
+        layer.Render(p => p.Add(l => l.Gadgets, gadgets));
         await layer.Find(".ss-gadget-collapse").ClickAsync(new());
         Assert.True(gadgets[0].Collapsed);
         await layer.Find(".ss-gadget-remove").ClickAsync(new());
         Assert.Empty(gadgets);
-        Assert.Equal(3, changes);
+        Assert.Equal(4, changes);
     }
 
     [Fact]

@@ -341,12 +341,9 @@ public class DashboardShell : ComponentBase, IAsyncDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        // GridStack detection needs JS interop, which is only usable after the first render. The
-        // _initialized flag stops a second init if firstRender is ever seen again.
-        if (firstRender && !_initialized)
+        // GridStack detection needs JS interop, which is only usable after the first render.
+        if (firstRender)
         {
-            _initialized = true;
-
             // Check if GridStack JS is available
             try
             {
@@ -361,24 +358,27 @@ public class DashboardShell : ComponentBase, IAsyncDisposable
                 _gridStackAvailable = false;
             }
 
-            // GridStack has to find the grid-stack-item divs already in the DOM. StateHasChanged
-            // queues a render with the grid markup, and the 50 ms delay gives it time to apply
-            // before init. Removing the delay can make init run against a container that has not
-            // been rendered.
-            if (_gridStackAvailable && _activeWidgets.Count > 0)
-            {
-                // Wait for DOM to render widget divs
-                StateHasChanged();
-                await Task.Delay(50);
-                await InitializeGridStack();
-            }
-            else
+            if (!_gridStackAvailable || _activeWidgets.Count == 0)
             {
                 // Re-renders so the CSS fallback grid replaces the markup drawn while detection
                 // was pending. This also happens when GridStack is present but no widgets are
-                // active.
+                // active yet, e.g. while the layout is still loading.
                 StateHasChanged();
             }
+        }
+
+        // GridStack has to find the grid-stack-item divs already in the DOM. StateHasChanged
+        // queues a render with the grid markup, and the 50 ms delay gives it time to apply
+        // before init. Removing the delay can make init run against a container that has not
+        // been rendered. This runs at the first render with active widgets, which can come after
+        // the first render when the layout loads late; the _initialized flag stops a second init.
+        if (_gridStackAvailable && !_initialized && _activeWidgets.Count > 0)
+        {
+            _initialized = true;
+            // Wait for DOM to render widget divs
+            StateHasChanged();
+            await Task.Delay(50);
+            await InitializeGridStack();
         }
     }
 
@@ -589,7 +589,10 @@ public class DashboardShell : ComponentBase, IAsyncDisposable
             try { await JSRuntime.InvokeVoidAsync("MelnoLiaDashboard.destroy", _gridId); }
             catch { }
 
-            // A new DotNetObjectReference is made inside InitializeGridStack on each reset.
+            // A new DotNetObjectReference is made inside InitializeGridStack on each reset, so the
+            // previous one is released here.
+            _dotNetRef?.Dispose();
+            _initialized = true;
             StateHasChanged();
             await Task.Delay(50);
             await InitializeGridStack();

@@ -97,8 +97,8 @@ public class DashboardWidgetPicker : ComponentBase
                             __builder3.OpenElement(38, "div");
                             __builder3.AddAttribute(39, "class", "ss-widget-picker-card");
                             // The whole card is clickable and the Add button inside raises the
-                            // same callback, so one press on the button can reach OnWidgetSelected
-                            // twice, once from the button and once from the card.
+                            // same callback; the button's click stops at its own container, so
+                            // one press reaches OnWidgetSelected once.
                             __builder3.AddAttribute(40, "onclick", EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnWidgetSelected.InvokeAsync(widget)));
                             __builder3.OpenElement(41, "div");
                             __builder3.AddAttribute(42, "class", "ss-widget-picker-header");
@@ -135,6 +135,7 @@ public class DashboardWidgetPicker : ComponentBase
                             // so buttons line up when descriptions differ in length.
                             __builder3.OpenElement(56, "div");
                             __builder3.AddAttribute(57, "style", "margin-top: auto; padding-top: 0.5rem;");
+                            global::Microsoft.AspNetCore.Components.Web.WebRenderTreeBuilderExtensions.AddEventStopPropagationAttribute(__builder3, 79, "onclick", true);
                             __builder3.OpenComponent<RadzenButton>(58);
                             __builder3.AddComponentParameter(59, "Text", "Add");
                             __builder3.AddComponentParameter(60, "Icon", "add");
