@@ -78,9 +78,20 @@ namespace MelnoLia.AMS.Services
                 await _storage.StoreModuleAsync(moduleId, module.Version, packageStream);
                 _logger.LogInformation("Module stored in IndexedDB: {ModuleId} v{Version}", moduleId, module.Version);
 
-                // Load assemblies and initialize
-                var assemblies = await LoadModuleAssembliesAsync(moduleId, module.Version);
-                var moduleInstance = await FindAndInitializeModuleAsync(assemblies, moduleId);
+                // Load assemblies and initialize; if that fails, the stored package is removed again,
+                // so a retry installs it anew instead of reporting it installed
+                List<Assembly> assemblies;
+                IAppModule? moduleInstance;
+                try
+                {
+                    assemblies = await LoadModuleAssembliesAsync(moduleId, module.Version);
+                    moduleInstance = await FindAndInitializeModuleAsync(assemblies, moduleId);
+                }
+                catch
+                {
+                    await _storage.DeleteModuleAsync(moduleId, module.Version);
+                    throw;
+                }
 
                 if (moduleInstance != null)
                 {
@@ -90,6 +101,7 @@ namespace MelnoLia.AMS.Services
                     return WasmInstallResult.Success(module, assemblies.Select(a => a.GetName().Name ?? "").ToList());
                 }
                 
+                await _storage.DeleteModuleAsync(moduleId, module.Version);
                 return WasmInstallResult.Failure("Module installed but no IAppModule implementation found");
             }
             catch (Exception ex)
@@ -139,7 +151,7 @@ namespace MelnoLia.AMS.Services
             {
                 try
                 {
-                    var assemblyStream = await _storage.GetModuleAssemblyAsync(moduleId, version, assemblyName);
+                    using var assemblyStream = await _storage.GetModuleAssemblyAsync(moduleId, version, assemblyName);
                     if (assemblyStream != null)
                     {
                         using var memoryStream = new MemoryStream();
@@ -154,6 +166,8 @@ namespace MelnoLia.AMS.Services
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Failed to load assembly {AssemblyName}", assemblyName);
+                    // A module with a missing assembly is not installed.
+                    throw;
                 }
             }
 

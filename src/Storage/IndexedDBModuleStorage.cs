@@ -116,11 +116,12 @@ public class IndexedDBModuleStorage : IModuleStorage
                     }});
                     const tx = db.transaction('{ModulesStore}', 'readwrite');
                     const store = tx.objectStore('{ModulesStore}');
-                    store.put(new Uint8Array({JsonSerializer.Serialize(data)}), {JsonSerializer.Serialize(key)});
+                    store.put(new Uint8Array({JsonSerializer.Serialize(data.Select(b => (int)b))}), {JsonSerializer.Serialize(key)});
                     await new Promise((resolve, reject) => {{
                         tx.oncomplete = resolve;
                         tx.onerror = () => reject(tx.error);
                     }});
+                    db.close();
                 }})();
             ");
         }
@@ -159,7 +160,8 @@ public class IndexedDBModuleStorage : IModuleStorage
                         request.onerror = () => reject(request.error);
                         request.onsuccess = () => resolve(request.result);
                     }});
-                    return data ? Array.from(data) : null;
+                    db.close();
+                    return data ? new Uint8Array(data) : null;
                 }})();
             ");
             
@@ -181,6 +183,8 @@ public class IndexedDBModuleStorage : IModuleStorage
     {
         try
         {
+            await EnsureInitializedAsync();
+
             var json = await _jsRuntime.InvokeAsync<string>("eval", $@"
                 (async () => {{
                     const db = await new Promise((resolve, reject) => {{
@@ -200,6 +204,7 @@ public class IndexedDBModuleStorage : IModuleStorage
                         request.onerror = () => reject(request.error);
                         request.onsuccess = () => resolve(request.result);
                     }});
+                    db.close();
                     return JSON.stringify(allValues);
                 }})();
             ");
@@ -239,7 +244,11 @@ public class IndexedDBModuleStorage : IModuleStorage
                         const tx = db.transaction('{ModulesStore}', 'readwrite');
                         const store = tx.objectStore('{ModulesStore}');
                         store.delete({JsonSerializer.Serialize(key)});
-                        await tx.complete;
+                        await new Promise((resolve, reject) => {{
+                            tx.oncomplete = resolve;
+                            tx.onerror = () => reject(tx.error);
+                        }});
+                        db.close();
                     }})();
                 ");
             }
@@ -256,7 +265,11 @@ public class IndexedDBModuleStorage : IModuleStorage
                     const tx = db.transaction('{MetadataStore}', 'readwrite');
                     const store = tx.objectStore('{MetadataStore}');
                     store.delete({JsonSerializer.Serialize(metadataKey)});
-                    await tx.complete;
+                    await new Promise((resolve, reject) => {{
+                        tx.oncomplete = resolve;
+                        tx.onerror = () => reject(tx.error);
+                    }});
+                    db.close();
                 }})();
             ");
             
@@ -295,6 +308,7 @@ public class IndexedDBModuleStorage : IModuleStorage
                     tx.oncomplete = resolve;
                     tx.onerror = () => reject(tx.error);
                 }});
+                db.close();
             }})();
         ");
     }
@@ -320,6 +334,7 @@ public class IndexedDBModuleStorage : IModuleStorage
                         request.onerror = () => reject(request.error);
                         request.onsuccess = () => resolve(request.result);
                     }});
+                    db.close();
                     return data ? JSON.stringify(data) : null;
                 }})();
             ");

@@ -149,6 +149,18 @@ public class RepositoryTests
         Assert.Equal(["SampleModule.dll"], await scope.GetRequiredService<IModuleStorage>().GetModuleAssembliesAsync("SampleModule", "1.0.0"));
         Assert.True((await scope.GetRequiredService<DependencyResolver>().InstallWithDependenciesAsync("SampleModule")).IsSuccess);
         Assert.True(Directory.Exists(Path.Combine(modules, "SampleModule", "1.0.0", "lib", "net10.0")));
+
+        // A package whose DLL does not load is not kept, so a second try fails the same way.
+        var junk = Path.Combine(server.Data, "modules", "Junk.1.0.0.nupkg");
+        File.WriteAllBytes(junk, Support.Package("Junk", "1.0.0"));
+        using (var zip = System.IO.Compression.ZipFile.Open(junk, System.IO.Compression.ZipArchiveMode.Update))
+        {
+            zip.GetEntry("lib/net10.0/Junk.dll")!.Delete();
+            using var writer = new StreamWriter(zip.CreateEntry("lib/net10.0/Junk.dll").Open());
+            writer.Write("not an assembly");
+        }
+        Assert.False((await scope.GetRequiredService<WasmModuleInstaller>().InstallModuleAsync("Junk")).IsSuccess);
+        Assert.False((await scope.GetRequiredService<WasmModuleInstaller>().InstallModuleAsync("Junk")).IsSuccess);
     }
 
     [Fact]
