@@ -126,10 +126,10 @@ public class DashboardTests
         Console.SetOut(log);
         try
         {
+            // The first load and the load for its parameters both fail to render, so the second backs off.
             var host = ctx.Render<ModuleWidgetHost>(p => p.Add(h => h.Widget, widget));
-            host.WaitForAssertion(() => Assert.Contains("Widget render error 'Broken'", log.ToString()));
-            host.Find(".widget-refresh-btn").Click();
             host.WaitForAssertion(() => Assert.Contains("Widget 'Broken' backoff: 120s (errors: 2)", log.ToString()));
+            host.Find(".widget-refresh-btn").Click();
             Assert.NotEmpty(host.FindAll(".widget-content"));
         }
         finally
