@@ -197,7 +197,7 @@ public sealed class RuntimeModuleLoader : IRuntimeModuleLoader
             {
                 alc.Unload();
                 moduleProvider.Dispose();
-                return new RuntimeLoadResult(false, null, $"registration refused: module {module.Name} is already registered");
+                return new RuntimeLoadResult(false, null, $"registration of {module.Name} refused by the host");
             }
             _loaded[package.ModuleId] = (package.Version, alc, module.Name);
 
