@@ -76,9 +76,7 @@ public class ModuleLoader : IDisposable
         foreach (string moduleDir in moduleDirs)
         {
             string moduleName = Path.GetFileName(moduleDir);
-            string dllDir = File.Exists(Path.Combine(moduleDir, $"{moduleName}.dll"))
-                ? moduleDir
-                : FindInstalledVersionDirectory(moduleDir, moduleName) ?? moduleDir;
+            string dllDir = FindModuleFolder(moduleDir, moduleName) ?? moduleDir;
             string mainDll = Path.Combine(dllDir, $"{moduleName}.dll");
             _logger.LogDebug("Checking subdirectory {DirName}, looking for DLL: {MainDll}, exists: {Exists}", 
                 moduleName, mainDll, File.Exists(mainDll));
@@ -145,6 +143,19 @@ public class ModuleLoader : IDisposable
             .FirstOrDefault();
 
     /// <summary>
+    /// The module folder itself when it holds {name}.dll, else its newest installed version folder.
+    /// </summary>
+    private static string? FindModuleFolder(string moduleDir, string moduleName) =>
+        File.Exists(Path.Combine(moduleDir, $"{moduleName}.dll")) ? moduleDir : FindInstalledVersionDirectory(moduleDir, moduleName);
+
+    /// <summary>Unloads the load context stored under the name, if any, and forgets it.</summary>
+    private void ReleaseLoadContext(string name)
+    {
+        if (_loadContexts.Remove(name, out AssemblyLoadContext? loadContext))
+            loadContext.Unload();
+    }
+
+    /// <summary>
     /// Loads a module from a directory (for trusted modules that should load their dependencies)
     /// </summary>
     public async Task<bool> LoadModuleFromDirectoryAsync(string moduleDirectory, string moduleName)
@@ -203,17 +214,13 @@ public class ModuleLoader : IDisposable
             }
 
             if (!anyLoaded)
-            {
-                loadContext.Unload();
-                _loadContexts.Remove(moduleName);
-            }
+                ReleaseLoadContext(moduleName);
             return anyLoaded;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error loading module from directory: {Directory}", moduleDirectory);
-            if (_loadContexts.Remove(moduleName, out AssemblyLoadContext? failedContext))
-                failedContext.Unload();
+            ReleaseLoadContext(moduleName);
             return false;
         }
     }
@@ -265,17 +272,13 @@ public class ModuleLoader : IDisposable
             }
 
             if (!anyLoaded)
-            {
-                loadContext.Unload();
-                _loadContexts.Remove(assemblyName);
-            }
+                ReleaseLoadContext(assemblyName);
             return anyLoaded;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error loading assembly: {Path}", assemblyPath);
-            if (_loadContexts.Remove(Path.GetFileNameWithoutExtension(assemblyPath), out AssemblyLoadContext? failedContext))
-                failedContext.Unload();
+            ReleaseLoadContext(Path.GetFileNameWithoutExtension(assemblyPath));
             return false;
         }
     }
@@ -482,9 +485,7 @@ public class ModuleLoader : IDisposable
         // Get assembly path: a module in its own folder, or installed there by version, reloads from
         // that folder as at start-up; otherwise from the top level
         string moduleDir = Path.Combine(_moduleDirectory, metadata.AssemblyName);
-        string? folder = !Directory.Exists(moduleDir) ? null
-            : File.Exists(Path.Combine(moduleDir, $"{metadata.AssemblyName}.dll")) ? moduleDir
-            : FindInstalledVersionDirectory(moduleDir, metadata.AssemblyName);
+        string? folder = Directory.Exists(moduleDir) ? FindModuleFolder(moduleDir, metadata.AssemblyName) : null;
         string assemblyPath = Path.Combine(folder ?? _moduleDirectory, $"{metadata.AssemblyName}.dll");
         // The file is checked before unloading so a missing file leaves the running module in
         // place.
