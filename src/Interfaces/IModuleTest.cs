@@ -1,5 +1,4 @@
 using MelnoLia.AMS.Models;
-using Microsoft.AspNetCore.Routing;
 
 namespace MelnoLia.AMS.Interfaces
 {
@@ -43,19 +42,5 @@ namespace MelnoLia.AMS.Interfaces
         /// Gets or sets whether to show verbose test output
         /// </summary>
         bool VerboseMode { get; set;}
-    }
-
-    /// <summary>
-    /// Server-side module interface. Provides REST API endpoints for fetching module data.
-    /// Backend projects (.Server.Backend) implement this interface to serve API endpoints.
-    /// </summary>
-    public interface IServerModule
-    {
-        /// <summary>
-        /// Register API endpoints for this module.
-        /// Called during application startup to map minimal API endpoints.
-        /// </summary>
-        /// <param name="endpoints">The endpoint route builder for registering API routes</param>
-        void MapEndpoints(IEndpointRouteBuilder endpoints);
     }
 }
