@@ -119,10 +119,9 @@ public static class ServiceCollectionExtensions
             }
             var storage = sp.GetRequiredService<IModuleStorage>();
             var registry = sp.GetRequiredService<ModuleRegistry>();
-            var serviceProvider = sp;
-            var wasmConfiguration = sp.GetRequiredService<IConfiguration>();
-            var wasmLoggerFactory = sp.GetRequiredService<ILoggerFactory>();
-            return new WasmModuleInstaller(primaryClient, storage, registry, serviceProvider, wasmConfiguration, wasmLoggerFactory, logger);
+            var configuration = sp.GetRequiredService<IConfiguration>();
+            var loggerFactory = sp.GetRequiredService<ILoggerFactory>();
+            return new WasmModuleInstaller(primaryClient, storage, registry, sp, configuration, loggerFactory, logger);
         });
         
         // Singleton, unlike the WASM installer, so it is shared by DeploymentConfigurationService
@@ -151,8 +150,8 @@ public static class ServiceCollectionExtensions
                     "No repository configured. Please configure at least one module repository.");
             }
             // Server-side installer - installs to file system
-            var modulesPath = sp.GetRequiredService<IConfiguration>();
-            return new ModuleInstaller(primaryClient, modulesPath, logger, sp.GetRequiredService<IServiceScopeFactory>());
+            var configuration = sp.GetRequiredService<IConfiguration>();
+            return new ModuleInstaller(primaryClient, configuration, logger, sp.GetRequiredService<IServiceScopeFactory>());
         });
         
         // Register dependency resolver
@@ -230,14 +229,14 @@ public static class ServiceCollectionExtensions
         // Register deployment configuration service
         services.AddSingleton<DeploymentConfigurationService>(sp =>
         {
-            var deploymentConfiguration = sp.GetRequiredService<IConfiguration>();
+            var configuration = sp.GetRequiredService<IConfiguration>();
             var installer = sp.GetRequiredService<ModuleInstaller>();
             // A scope factory is taken because this singleton cannot inject scoped services such
             // as the dependency resolver directly.
             var scopeFactory = sp.GetRequiredService<IServiceScopeFactory>();
             var registry = sp.GetRequiredService<ModuleRegistry>();
             var logger = sp.GetRequiredService<ILogger<DeploymentConfigurationService>>();
-            return new DeploymentConfigurationService(deploymentConfiguration, installer, scopeFactory, registry, logger);
+            return new DeploymentConfigurationService(configuration, installer, scopeFactory, registry, logger);
         });
 
         // Register module initializer if auto-registration is enabled
@@ -345,7 +344,7 @@ public static class ServiceCollectionExtensions
         services.AddTransient(factory);
         // Calls the factory directly, so resolving TModule and IAppModule produce separate
         // instances from two factory calls.
-        services.AddTransient<IAppModule>(sp => (IAppModule)factory(sp));
+        services.AddTransient<IAppModule>(sp => factory(sp));
         
         // Automatically include the assembly containing this module type
         // so the loader can find services, DbContext, etc.
