@@ -275,7 +275,7 @@ public class DomainResolutionMiddleware
         else
         {
             // No valid primary domain, respond with not found
-            context.Response.StatusCode = 404;
+            context.Response.StatusCode = StatusCodes.Status404NotFound;
             await context.Response.WriteAsync("Domain not found");
         }
     }

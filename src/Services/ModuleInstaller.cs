@@ -169,7 +169,7 @@ public class ModuleInstaller
         }
 
         var publicKeyBytes = await _repositoryClient.GetPublicKeyAsync();
-        if (publicKeyBytes == null || publicKeyBytes.Length != 32)
+        if (publicKeyBytes == null || publicKeyBytes.Length != Ed25519PublicKeyParameters.KeySize)
         {
             return (false, "Could not retrieve repository public key for signature verification");
         }
