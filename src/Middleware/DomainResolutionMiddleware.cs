@@ -209,17 +209,17 @@ public class DomainResolutionMiddleware
                     domainContext.IsPlatformAdminMode = true;
                     
                     // Load platform configuration for "add domain" flow
-                    var platformConfig2 = await domainService.GetPlatformConfigurationAsync();
-                    if (platformConfig2 != null)
+                    var adminPlatformConfig = await domainService.GetPlatformConfigurationAsync();
+                    if (adminPlatformConfig != null)
                     {
-                        domainContext.EnabledModuleIds = platformConfig2.EnabledModuleIds;
+                        domainContext.EnabledModuleIds = adminPlatformConfig.EnabledModuleIds;
                         domainContext.IsPlatformConfigurationLoaded = true;
                     }
                     
                     _logger.LogInformation(
                         "Entering Platform Admin mode for unmatched hostname: {Hostname} with {ModuleCount} enabled modules (config loaded: {ConfigLoaded})",
                         hostname,
-                        platformConfig2?.EnabledModuleIds?.Count ?? 0,
+                        adminPlatformConfig?.EnabledModuleIds?.Count ?? 0,
                         domainContext.IsPlatformConfigurationLoaded);
                     break;
 

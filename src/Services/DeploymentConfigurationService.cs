@@ -234,7 +234,7 @@ public class DeploymentConfigurationService : IDeploymentConfigurationService
         }
 
         // Check operation-specific allowances
-        bool allowed = operation switch
+        return operation switch
         {
             ModuleOperation.Install => restrictions.AllowInstall,
             ModuleOperation.Uninstall => restrictions.AllowUninstall,
@@ -242,8 +242,6 @@ public class DeploymentConfigurationService : IDeploymentConfigurationService
             ModuleOperation.Toggle => restrictions.AllowToggle,
             _ => false
         };
-
-        return allowed;
     }
 
     /// <summary>

@@ -174,12 +174,10 @@ namespace MelnoLia.AMS.Services
             _logger.LogInformation("Switching from product {OldProduct} to {NewProduct}", _currentProduct?.ProductId ?? "none", newProductId);
 
             // Install new product
-            var installResult = await InstallProductAsync(newProductId, null, new ProductInstallOptions
+            return await InstallProductAsync(newProductId, null, new ProductInstallOptions
             {
                 ApplyConfigurations = options.ApplyConfigurations
             });
-
-            return installResult;
         }
 
         /// <summary>
