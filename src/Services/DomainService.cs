@@ -157,8 +157,8 @@ public class DomainService : IDomainService
             var domain = await response.Content.ReadFromJsonAsync<DomainInfo>();
             if (domain != null)
             {
-                // The cache is written immediately and then cleared and reloaded, so the entry
-                // made here only lasts until RefreshCacheAsync replaces it.
+                // The cache is written immediately and then reloaded, so the entry made here only
+                // lasts until RefreshCacheAsync replaces it.
                 UpdateCache(domain);
             }
 

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace MelnoLia.AMS.Tests;
 
-/// <summary>Job 7: agents reconcile their plug-ins over the hub.</summary>
+/// <summary>Agents reconcile their plug-ins over the hub.</summary>
 public class AgentTests
 {
     private static readonly Guid Tenant = Guid.Parse("11111111-1111-1111-1111-111111111111");

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace MelnoLia.AMS.Tests;
 
-/// <summary>Job 9: the dashboard shell, its widget host and widgets.</summary>
+/// <summary>The dashboard shell, its widget host and widgets.</summary>
 public class DashboardTests
 {
     private static BunitContext Context(string roles, string? storedLayout = null, bool gridStack = false)

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace MelnoLia.AMS.Tests;
 
-/// <summary>Job 10: desktop components, shell chrome and the smoke-test hooks.</summary>
+/// <summary>Desktop components, shell chrome and the smoke-test hooks.</summary>
 public class DesktopShellTests
 {
     private static BunitContext Context()

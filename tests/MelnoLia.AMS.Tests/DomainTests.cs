@@ -13,7 +13,7 @@ using Xunit;
 namespace MelnoLia.AMS.Tests;
 
 /// <summary>
-/// Jobs 5 and 6: domains, platform setup and the tenant database. One class, because the domain
+/// Domains, platform setup and the tenant database. One class, because the domain
 /// service's cache is shared by the whole process.
 /// </summary>
 public class DomainTests

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MelnoLia.AMS.Tests;
 
-/// <summary>Job 2: modules from the modules folder, and hot reload.</summary>
+/// <summary>Modules from the modules folder, and hot reload.</summary>
 public class ModuleFolderTests
 {
     [Fact]

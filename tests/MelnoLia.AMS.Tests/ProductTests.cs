@@ -5,7 +5,7 @@ using Xunit;
 
 namespace MelnoLia.AMS.Tests;
 
-/// <summary>Job 4: products and the deployment configuration.</summary>
+/// <summary>Products and the deployment configuration.</summary>
 public class ProductTests
 {
     private static async Task<StubServer> Repository()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace MelnoLia.AMS.Tests;
 
-/// <summary>Job 3: installing modules from the repository (the stand-in server).</summary>
+/// <summary>Installing modules from the repository (the stand-in server).</summary>
 public class RepositoryTests
 {
     private static ServiceProvider Services(StubServer server, string modules, Action<IServiceCollection>? more = null) =>

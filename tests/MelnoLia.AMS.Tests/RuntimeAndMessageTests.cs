@@ -14,7 +14,7 @@ using Xunit;
 
 namespace MelnoLia.AMS.Tests;
 
-/// <summary>Jobs 8 and 11: signed runtime packages, and messages between modules.</summary>
+/// <summary>Signed runtime packages, and messages between modules.</summary>
 public class RuntimeAndMessageTests
 {
     private readonly Ed25519PrivateKeyParameters _key;

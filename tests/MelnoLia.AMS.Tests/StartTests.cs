@@ -15,7 +15,7 @@ using Xunit;
 
 namespace MelnoLia.AMS.Tests;
 
-/// <summary>Job 1: the host starts with a module registered in DI and serves its pages.</summary>
+/// <summary>The host starts with a module registered in DI and serves its pages.</summary>
 public class StartTests
 {
     public static WebApplicationFactory<Program> Host(string modules, Action<IServiceCollection>? services = null,
