@@ -432,7 +432,7 @@ public class DashboardShell : ComponentBase, IAsyncDisposable
         // Taken before RemoveAll, which is harmless, since removed ids are never in availableIds.
         // A placement list with duplicate ids does not throw here, but both entries survive and
         // the widget is listed twice.
-        var layoutedIds = new HashSet<string>(_layout.Widgets.Select(p => p.WidgetId));
+        var placedIds = new HashSet<string>(_layout.Widgets.Select(p => p.WidgetId));
 
         // Remove placements for widgets that no longer exist
         _layout.Widgets.RemoveAll(p => !availableIds.Contains(p.WidgetId));
@@ -440,7 +440,7 @@ public class DashboardShell : ComponentBase, IAsyncDisposable
         // Add placements for new widgets
         foreach (var widget in _allAvailableWidgets)
         {
-            if (!layoutedIds.Contains(widget.Id))
+            if (!placedIds.Contains(widget.Id))
             {
                 _layout.Widgets.Add(new DashboardWidgetPlacement
                 {
